@@ -1,0 +1,90 @@
+using Microsoft.Extensions.DependencyInjection;
+using System.Text.Json;
+using Talrenia.Workflow.Entities;
+
+namespace Talrenia.Workflow.Actions;
+
+public abstract class ActionBase : IActivityAction
+{
+    protected readonly IServiceProvider serviceProvider;
+
+    public ActionBase(IServiceProvider serviceProvider, ActionBaseSettings settings)
+    {
+        this.serviceProvider = serviceProvider;
+        this.OptionsJson = settings.OptionsJson;
+    }
+
+    public virtual string OptionsJson { get; set; }
+
+    /// <summary>
+    /// Overload that runs with CancellationToken.None, so such a run cannot be cancelled.
+    /// </summary>
+    public Task Run()
+    {
+        return Run(CancellationToken.None);
+    }
+
+    public abstract Task Run(CancellationToken cancellationToken);
+
+    public virtual bool Display => true;
+}
+
+public abstract class ActivityActionBase<TKey, TOptions> :  ActivityActionBase<TKey>
+    where TKey : struct, IEquatable<TKey>
+{
+    protected TOptions Options { get; private set; }
+
+    /// <summary>
+    /// Options is the stored state; the JSON is rebuilt from it on every read.
+    /// </summary>
+    public override string OptionsJson
+    {
+        get
+        {
+            // With no options, reading returns an empty string rather than null.
+            if (Options == null)
+            {
+                return string.Empty;
+            }
+
+            var optionsJson = JsonSerializer.Serialize(Options);
+            return optionsJson;
+        }
+        set
+        {
+            // Null clears the options to the type's default.
+            if (value == null)
+            {
+                Options = default;
+            }
+            else
+            {
+                // Malformed JSON is swallowed and leaves the previous Options unchanged, so a bad
+                // write is silent.
+                try
+                {
+                    // An empty string is not null and makes the deserializer throw, so it also
+                    // leaves Options as it was.
+                    Options = JsonSerializer.Deserialize<TOptions>(value);
+                }
+                catch
+                {
+                }
+            }
+        }
+    }
+
+    public ActivityActionBase(IServiceProvider serviceProvider, ActivityActionBaseSettings<TKey> settings) : base(serviceProvider, settings)
+    {
+
+    }
+}
+
+public abstract class ActivityActionBase<TKey, TOptions, TModel> : ActivityActionBase<TKey, TOptions>
+    where TKey : struct, IEquatable<TKey>
+    where TModel : class
+{
+    protected ActivityActionBase(IServiceProvider serviceProvider, ActivityActionBaseSettings<TKey> settings) : base(serviceProvider, settings)
+    {
+    }
+}

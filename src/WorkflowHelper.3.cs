@@ -1,0 +1,83 @@
+/*
+ * Holds per-call state in small scope objects: one stamps plugged-in activities with a plugin
+ * template ID, one picks open activities by total sequence, and others carry IDs, an activity or a
+ * workflow.
+ */
+using System;
+using Talrenia.Common.Models;
+using Talrenia.Workflow.ViewModels;
+namespace Talrenia.Workflow;
+public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
+	where TKey : struct, IEquatable<TKey>
+{
+	private sealed partial class PluginTemplateScope
+	{
+		/// <summary>
+		/// Sets the ID on the entry's value object itself, so the view model held by the dictionary
+		/// sees the change.
+		/// </summary>
+		internal void AssignPluginTemplate(System.Collections.Generic.KeyValuePair<int,
+WorkflowActivityViewModel<TKey>> pluggedInActivity)
+		{
+			pluggedInActivity.Value.PluginWorkflowTemplateID =
+new int?(pluginWorkflowTemplate.IDWorkflowTemplate);
+		}
+	}
+	private sealed class RecalculationScope
+	{
+		public int recalculationStartWorkflowActivityID;
+		public RecalculationScope()
+		{
+		}
+	}
+	private sealed class PendingActivityScope
+	{
+		public int workflowID;
+		public int? afterTotalSequenceNumber;
+		public bool includeStartingActivity;
+		public PendingActivityScope()
+		{
+		}
+		/// <summary>
+		/// Passes only open activities whose TotalSequence exceeds afterTotalSequenceNumber, or
+		/// equals it when includeStartingActivity is set; with afterTotalSequenceNumber 5, sequence
+		/// 5 passes only with the flag, and 6 passes either way.
+		/// </summary>
+		internal bool IsPendingAfterSequence(ap<IWorkflowTemplateActivity, IWorkflowActivity<TKey>,
+IWorkflowActivityTemplate> x)
+		{
+			int?result;
+			int?a;
+			bool b;
+			if (!includeStartingActivity)
+			{
+				result = x.WorkflowActivity.TotalSequence;
+				a = afterTotalSequenceNumber;
+				// The HasValue checks make a null on either side fail instead of counting as zero.
+				b = result.GetValueOrDefault() > a.GetValueOrDefault() &
+(result.HasValue & a.HasValue);
+			}
+			else
+			{
+				a = x.WorkflowActivity.TotalSequence;
+				result = afterTotalSequenceNumber;
+				b = a.GetValueOrDefault() >= result.GetValueOrDefault() &
+(a.HasValue & result.HasValue);
+			}
+			if (b)
+			{
+				return !x.WorkflowActivity.CompletedDate.HasValue;
+			}
+			return false;
+		}
+	}
+	private sealed class CompletedActivityScope
+	{
+		public int completedActivityID;
+		public IWorkflowActivity<TKey> completedActivity;
+		public IWorkflow<TKey> workflowInstance;
+		public CompletedActivityScope()
+		{
+		}
+	}
+}
