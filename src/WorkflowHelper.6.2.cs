@@ -79,7 +79,7 @@ namespace Talrenia.Workflow
                     {
                         // Every parent must be one of this template's activities; a parent in
                         // another template throws KeyNotFoundException before anything is saved.
-                        activityTemplate.ParentWorkflowActivityTemplate = activityTemplates[activityTemplate.ParentWorkflowActivityTemplateID!.Value];
+                        activityTemplate.ParentActivityLink = activityTemplates[activityTemplate.ParentWorkflowActivityTemplateID!.Value];
                         // The ID is cleared so the navigation alone sets the parent; a leftover
                         // old ID would compete with the new parent key on save.
                         activityTemplate.ParentWorkflowActivityTemplateID = null;

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using Talrenia.Workflow.Testability;
+
 using Talrenia.Workflow.ViewModels;
 
 namespace Talrenia.Workflow.Dtos;

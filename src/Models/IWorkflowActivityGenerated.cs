@@ -1,6 +1,7 @@
 using System;
 using System.Linq.Expressions;
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using Reinforced.Typings.Attributes;
 using Talrenia.Common.Attribute;
 using Talrenia.Common.Models;
@@ -43,7 +44,7 @@ namespace  Talrenia.Workflow.Models
 		/// IDWorkflow value, not an IDWorkflowTemplate.
 		/// </summary>
 		[ForeignKey("PluginWorkflowTemplateID")]
-		IWorkflow<TKey> PluginWorkflowTemplate { get; set; }
+		IWorkflowTemplate PluginWorkflowTemplate { get; set; }
 
 		System.Int32? PluginWorkflowTemplateID { get; set; }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq.Expressions;
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using Reinforced.Typings.Attributes;
 using Talrenia.Common.Attribute;
 using Talrenia.Common.Models;

@@ -82,7 +82,7 @@ namespace Talrenia.Workflow.ViewModels
 
         [JsonIgnore]
         public IWorkflowActivityTemplate? WorkflowActivityTemplate { get; set; }
-        public int? WorkflowActivityTemplateID { get; set; }
+        public int WorkflowActivityTemplateID { get; set; }
         public int WorkflowID { get; set; }
         public string? AddUser { get; set; }
         public DateTime? AddDate { get; set; }

@@ -28,7 +28,7 @@ namespace Talrenia.Workflow.ViewModels
         /// Not JSON-ignored, so serializing an action writes out its template activity when set.
         /// </summary>
         public IWorkflowTemplateActivity WorkflowTemplateActivity { get; set; }
-        public int WorkflowTemplateActivityID { get; set; }
+        public int? WorkflowTemplateActivityID { get; set; }
         public string? AddUser { get; set; }
         public DateTime? AddDate { get; set; }
         public string? ChangeUser { get; set; }

@@ -38,7 +38,7 @@ namespace Talrenia.Workflow.ViewModels
         /// The navigation members here carry no JsonIgnore, so whatever they reference is written
         /// out when this model is serialized.
         /// </summary>
-        public IWorkflowTemplateActivity ParentWorkflowActivityTemplate { get; set; }
+        public IWorkflowTemplateActivity ParentActivityLink { get; set; }
 
         public int? ParentWorkflowActivityTemplateID { get; set; }
 

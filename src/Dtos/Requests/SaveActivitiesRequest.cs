@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
-using Talrenia.Workflow.Validation;
 
 namespace Talrenia.Workflow.Dtos.Requests;
 
