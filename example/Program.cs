@@ -1,13 +1,23 @@
 // Example host: registers the workflow library as a consumer would and serves its API.
 // The connection string comes from appsettings.json (ConnectionStrings:Workflow) and can be
 // overridden by the environment variable ConnectionStrings__Workflow.
+using Microsoft.EntityFrameworkCore;
+using Talrenia.Workflow.Data;
+
 var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("Workflow")
     ?? "Server=localhost;Database=workflow;User=workflow;Password=workflow";
 
+builder.Services.AddDbContext<WorkflowDbContext<int>>(options =>
+    options.UseMySql(connectionString, new MariaDbServerVersion(new Version(10, 11))));
+builder.Services.AddScoped<IWorkflowDbContext<int>>(sp => sp.GetRequiredService<WorkflowDbContext<int>>());
 builder.Services.AddControllers();
 
 var app = builder.Build();
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<WorkflowDbContext<int>>().Database.EnsureCreated();
+}
 app.MapControllers();
 app.Run();
 
