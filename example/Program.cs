@@ -3,6 +3,7 @@
 // overridden by the environment variable ConnectionStrings__Workflow.
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Workflow.Data;
+using Talrenia.Workflow.Extensions;
 
 var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("Workflow")
@@ -11,6 +12,7 @@ var connectionString = builder.Configuration.GetConnectionString("Workflow")
 builder.Services.AddDbContext<WorkflowDbContext<int>>(options =>
     options.UseMySql(connectionString, new MariaDbServerVersion(new Version(10, 11))));
 builder.Services.AddScoped<IWorkflowDbContext<int>>(sp => sp.GetRequiredService<WorkflowDbContext<int>>());
+builder.Services.AddWorkflowApi<int>();
 builder.Services.AddControllers();
 
 var app = builder.Build();

@@ -1,6 +1,7 @@
 using Talrenia.Workflow.ViewModels;
 using Talrenia.Common.Models;
 using Talrenia.Workflow.Testability;
+using WorkflowTemplateActivityData = Talrenia.Workflow.ViewModels.WorkflowTemplateActivityData;
 
 namespace Talrenia.Workflow
 {
@@ -101,6 +102,92 @@ namespace Talrenia.Workflow
             return InsertScenario<WorkflowActivityViewModel<TKey>>(WorkflowTemplate, consolidated, parent, tree, StatusNote);
         }
 
+        /// <summary>
+        /// Builds new activities (with negative temporary ids) for the scenario's template
+        /// activities and places them in the tree: a child template goes under the parent, any
+        /// other template beside it, moving later siblings up to make room.
+        /// </summary>
+        public virtual InsertScenarioResults<TWorkflowActivity> InsertScenario<TWorkflowActivity>(IWorkflowTemplate WorkflowTemplate, IList<WorkflowTemplateActivityData> data, IWorkflowActivity<TKey> parent, Dictionary<int, List<WorkflowActivityViewModel<TKey>>> tree, string? StatusNote = null)
+        where TWorkflowActivity : WorkflowActivityViewModel<TKey>, new()
+        {
+            int? pid = WorkflowTemplate.IsChild ? parent.IDWorkflowActivity : parent.ParentWorkflowActivityID;
+            var siblings = tree != null && tree.ContainsKey(pid ?? 0) ? tree[pid ?? 0] : new List<WorkflowActivityViewModel<TKey>>();
+            decimal pos = 0;
+            if (WorkflowTemplate.IsChild)
+            {
+                // New top-level steps start one past the highest existing sibling sequence.
+                foreach (var d in siblings)
+                    if (d.Sequence >= pos) pos = d.Sequence + 1;
+            }
+            else
+            {
+                pos = parent.Sequence + 1;
+                foreach (var d in siblings)
+                    if (d.Sequence >= pos) d.Sequence += data.Count;
+            }
+
+            var result = new InsertScenarioResults<TWorkflowActivity>();
+            var closingActivity = false;
+            decimal max = 0;
+            foreach (var item in data)
+            {
+                var wta = item.WorkflowTemplateActivity;
+                var m = new TWorkflowActivity
+                {
+                    IDWorkflowActivity = tempId--,
+                    ParentWorkflowActivityID = wta.ParentWorkflowActivityTemplateID,
+                    WorkflowActivityTemplateID = wta.WorkflowActivityTemplateID ?? 0,
+                    Description = item.Description,
+                    Blocks = item.Blocks.ToList(),
+                    Completes = item.Completes.ToList(),
+                    Sequence = (wta.ParentWorkflowActivityTemplateID == null ? pos : 0) + wta.Sequence,
+                    ClosingActivity = item.ClosingActivity,
+                    IsReminder = item.IsReminder,
+                    RepeatingReminder = item.RepeatingReminder,
+                    BackfillDates = wta.BackfillDates,
+                    EmailTemplateTitle = wta.EmailTemplateTitle,
+                    HoursFrom = wta.HoursFrom,
+                };
+                // Only the first step starts now and carries the status note.
+                if (result.NewActivities.Count == 0)
+                {
+                    m.StartedDate = DateTime.UtcNow;
+                    m.StatusNote = StatusNote;
+                }
+                // Keyed by template activity id, so parent ids, Blocks and Completes (template
+                // activity ids) can be mapped to the new temporary ids below.
+                result.NewActivities[wta.IDWorkflowTemplateActivity] = m;
+                closingActivity |= item.ClosingActivity;
+            }
+
+            foreach (var m in result.NewActivities.Values)
+            {
+                if (m.ParentWorkflowActivityID == null)
+                {
+                    m.ParentWorkflowActivityID = pid;
+                    max = Math.Max(max, m.Sequence);
+                }
+                else
+                {
+                    m.ParentWorkflowActivityID = result.NewActivities[m.ParentWorkflowActivityID.Value].IDWorkflowActivity;
+                }
+                m.Blocks = m.Blocks.Select(b => result.NewActivities[b].IDWorkflowActivity).ToList();
+                m.Completes = m.Completes.Select(c => result.NewActivities[c].IDWorkflowActivity).ToList();
+                if (WorkflowTemplate.IsChild && WorkflowTemplate.BlocksParent && m.ParentWorkflowActivityID == pid)
+                    m.Blocks.Add(parent.IDWorkflowActivity);
+            }
+
+            // A closing activity ends the list: existing siblings after the new steps are removed.
+            if (closingActivity)
+                result.RemoveActivities = siblings.Where(a => a.Sequence > max).OfType<TWorkflowActivity>().ToArray();
+
+            // A child template that completes its parent makes the parent take its children's dates.
+            if (WorkflowTemplate.IsChild && WorkflowTemplate.CompletesParent)
+                parent.BackfillDates = true;
+
+            return result;
+        }
+
         public class InsertScenarioResults<TWorkflowActivity>
         where TWorkflowActivity : IWorkflowActivity<TKey>
         {
@@ -133,7 +220,7 @@ namespace Talrenia.Workflow
         ///   3) fallback: the highest-ID activity in the list.
         /// </summary>
         public virtual IWorkflowActivity<TKey> GetCurrentActivity<T>(ICollection<T> data)
-            where T : IWorkflowActivity<TKey>
+            where T : WorkflowActivityViewModel<TKey>
         {
             // An activity with a plugin template always wins, even over blocked, skipped or
             // completed activities, because no filter is applied before this check.
@@ -142,15 +229,14 @@ namespace Talrenia.Workflow
             if (currentActivity != null)
                 return currentActivity;
 
-            // Parents reported as blocked by the rule drop all their direct children from
-            // selection.
+            // Parents reported as blocked by the rule are skipped.
             var blockedParentIds = this.ActivityRule.GetBlockedParentIds(data.Cast<IWorkflowActivity>());
 
             // Filter to active, valid candidates (skip clean closing activities)
             var candidates = data.Where(activity => activity.ActivateSchedule()
                 && !(activity.ClosingActivity && activity.CompletedDate != null)
                 && (activity.SkippedDate == null || activity.SkippedDateDisabled)
-                && !blockedParentIds.Contains(activity.ParentWorkflowActivityID ?? 0));
+                && !blockedParentIds.Contains(activity.IDWorkflowActivity));
 
             //The order dependes on the current activity rule
             currentActivity = ActivityRule.OrderForSelection(candidates).Select(x => (IWorkflowActivity<TKey>)x).FirstOrDefault();

@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Workflow.Data;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Talrenia.Workflow.Tests;
 
 /// <summary>Contexts on the MariaDB database that .ci/run starts (the example host's database).</summary>

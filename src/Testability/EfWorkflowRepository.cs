@@ -5,8 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Workflow.Data;
-using Talrenia.Workflow.Data.SubModels;
-using Talrenia.Workflow.Data.SubModels.TemplateModels;
 using Talrenia.Workflow.Helpers;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Talrenia.Workflow.ViewModels;
 using Talrenia.Common.Models;
-using Talrenia.EFCore.Core.Models.Workflow;
 
 namespace Talrenia.Workflow.Testability;
 
@@ -239,11 +238,10 @@ public class WorkflowActivityTree<TKey> : IWorkflowActivityTree<TKey> where TKey
     {
         var blockedParentIds = ActivityRule.GetBlockedParentIds(data.Cast<IWorkflowActivity>());
 
-        // Open activities whose parent is blocked by the rule are excluded. Root activities are
-        // never excluded by that test.
+        // Open activities that the rule reports as blocked parents are skipped.
         var filtered = data.Where(a =>
             !a.CompletedDate.HasValue &&
-            (!a.ParentWorkflowActivityID.HasValue || !blockedParentIds.Contains(a.ParentWorkflowActivityID.Value)));
+            !blockedParentIds.Contains(a.IDWorkflowActivity));
 
         return ActivityRule.OrderForSelection(filtered).Select(a => (IWorkflowActivity<TKey>)a).FirstOrDefault();
     }
@@ -251,6 +249,20 @@ public class WorkflowActivityTree<TKey> : IWorkflowActivityTree<TKey> where TKey
     public bool HasOpenPluginActivity<T>(ICollection<T> data) where T : IWorkflowActivity<TKey>
     {
         return ActivityRule.HasOpenPluginActivity(data.Cast<IWorkflowActivity>());
+    }
+
+    public Dictionary<int, List<TWorkflowActivity>> DataTree<TWorkflowActivity>(IList<TWorkflowActivity> data)
+        where TWorkflowActivity : IWorkflowActivity<TKey>
+    {
+        // Top-level activities, with no parent id, are grouped under key 0.
+        var newTree = new Dictionary<int, List<TWorkflowActivity>>();
+        foreach (var d in data)
+        {
+            var pid = d.ParentWorkflowActivityID ?? 0;
+            if (!newTree.ContainsKey(pid)) newTree[pid] = new List<TWorkflowActivity>();
+            newTree[pid].Add(d);
+        }
+        return newTree.ToDictionary(kv => kv.Key, kv => kv.Value.OrderBy(a => a.Sequence).ToList());
     }
 
     public WorkflowActivityViewModel<TKey>? GetNextSibling(WorkflowActivityViewModel<TKey> afterActivity)

@@ -24,6 +24,11 @@ namespace Talrenia.Workflow.ViewModels
         /// selection.
         /// </summary>
         public bool SkippedDateDisabled { get; set; }
+
+        /// <summary>
+        /// An activity takes part in the schedule (current-activity selection) while it is open.
+        /// </summary>
+        public bool ActivateSchedule() => CompletedDate == null;
         public int? WorkflowActivityTemplateSequence { get; set; }
 
         /// <summary>
@@ -53,9 +58,6 @@ namespace Talrenia.Workflow.ViewModels
         /// </summary>
         [JsonIgnore]
         public IWorkflowActivity<TKey>? ParentWorkflowActivity { get; set; }
-        /// <summary>
-        /// GetCurrentActivity treats a null value as parent 0 when checking blocked parents.
-        /// </summary>
         public int? ParentWorkflowActivityID { get; set; }
 
         /// <summary>
