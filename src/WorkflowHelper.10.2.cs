@@ -9,12 +9,19 @@ using Talrenia.Common.EFCore;
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Common.Helpers;
 using Talrenia.Workflow.ViewModels;
-using static Talrenia.Common.CommonEnums;
 
 namespace Talrenia.Workflow
 {
     public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey> where TKey : struct, IEquatable<TKey>
     {
+        /// <summary>
+        /// Gets the actions of one template activity, in their sequence.
+        /// </summary>
+        public IList<IWorkflowActivityTemplateAction> GetWorkflowActivityTemplateActions(int WorkflowActivityTemplateID)
+        {
+            return db.WorkflowTemplateActivityAction.Where(a => a.WorkflowTemplateActivityID == WorkflowActivityTemplateID).OrderBy(a => a.Sequence).ToList();
+        }
+
         /// <summary>
         /// Persists the edited activity grid for one workflow. Rows whose ID matches no stored
         /// activity are inserted, matched rows are updated, and stored rows absent from the grid

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Reinforced.Typings.Attributes;
 using Talrenia.Common;
-using Talrenia.Common.Data;
 using Talrenia.Common.Models;
-using Talrenia.Workflow.Contracts;
 using Talrenia.Workflow.ViewModels;
 
 namespace Talrenia.Workflow

@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Talrenia.Common;
-using Talrenia.Common.Interfaces;
 using Talrenia.Common.Models;
 using Talrenia.Workflow.Data;
 using Talrenia.Workflow.ViewModels;

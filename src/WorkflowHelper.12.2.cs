@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Common;
-using Talrenia.Common.Enums;
 using Talrenia.Common.EFCore;
-using Talrenia.Common.Entities;
-using Talrenia.Common.Extensions;
-using Talrenia.Common.GenericValidator;
 using Talrenia.Common.Models;
 using Talrenia.Workflow.ViewModels;
 

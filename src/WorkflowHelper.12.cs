@@ -9,13 +9,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Talrenia.Common.Models;
-using Talrenia.Helper;
-using Talrenia.Services;
-using Talrenia.Workflow.Controllers;
 using Talrenia.Workflow.Data;
 using Talrenia.Workflow.Extensions;
-using Talrenia.Workflow.PluginModels;
-using Talrenia.Workflow.Services;
 using Talrenia.Workflow.ViewModels;
 using Microsoft.EntityFrameworkCore;
 

@@ -10,13 +10,11 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Talrenia.Common;
-using Talrenia.Common.TenantProvider;
 using Talrenia.Workflow.ViewModels;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;
 using Talrenia.Common.Helpers;
 using Microsoft.EntityFrameworkCore;
-using Talrenia.Common.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Talrenia.Workflow

@@ -10,10 +10,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Talrenia.Common.Models;
-using Talrenia.EFCore.Repositories;
-using Talrenia.EFCore.Services;
 using Talrenia.Workflow.Abstractions;
-using Talrenia.Workflow.Context;
 using Talrenia.Workflow.Dtos;
 using Talrenia.Workflow.ViewModels;
 

@@ -8,10 +8,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Talrenia.Common.Extensions;
-using Talrenia.Common.Helper;
 using Talrenia.Common.Models;
-using Talrenia.Common.ViewModels.Reflection;
 using Talrenia.Workflow.Data;
 using Talrenia.Workflow.ViewModels;
 

@@ -8,7 +8,6 @@
 
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Common.EFCore;
-using Talrenia.Common.Tools;
 
 #endregion
 

@@ -5,18 +5,13 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Talrenia.EFCore;
 using Talrenia.Common.Models;
 using System.Threading.Tasks;
 using Talrenia.Common.EFCore;
 using System.Threading;
 using Talrenia.Workflow.ViewModels;
-using Talrenia.Common.Exceptions;
-using Talrenia.Common.Services;
-using Talrenia.Workflow.Repositories;
 using Talrenia.Workflow.Actions;
 using Talrenia.Workflow.Helpers;
-using Talrenia.Workflow.Scenarios;
 using Talrenia.Workflow.Data;
 
 namespace Talrenia.Workflow
@@ -722,7 +717,7 @@ namespace Talrenia.Workflow
 
         #region SaveActivities
 
-        protected virtual bool AllowsActivityUpdates(Talrenia.Common.Models.IWorkflow<TKey> workflow)
+        protected virtual bool AllowsActivityUpdates(IWorkflow<TKey> workflow)
         {
             // Cancelled or paused workflows block activity updates.
             return workflow.WorkflowStatusSys != "Cancelled" && !workflow.Paused;
@@ -757,7 +752,7 @@ namespace Talrenia.Workflow
             return value.Value.AddTicks(-(value.Value.Ticks % TimeSpan.TicksPerSecond));
         }
 
-        public virtual async Task<SaveActivitiesResult<TKey>> SaveActivities(Talrenia.Common.Models.IWorkflow<TKey> Workflow, List<WorkflowActivityViewModel<TKey>> grdWorkflowActivity)
+        public virtual async Task<SaveActivitiesResult<TKey>> SaveActivities(IWorkflow<TKey> Workflow, List<WorkflowActivityViewModel<TKey>> grdWorkflowActivity)
         {
             // The cast requires the passed workflow to be a DBWorkflow instance, or it throws
             // InvalidCastException.
@@ -1198,7 +1193,7 @@ namespace Talrenia.Workflow
         /// <summary>
         /// Runs the configured actions of every completed activity that has a matching activity template.
         /// </summary>
-        protected virtual async Task RunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, Talrenia.Common.Models.IWorkflow<TKey> workflow)
+        protected virtual async Task RunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, IWorkflow<TKey> workflow)
         {
             var actionLogger = serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ActivityActionHelper<TKey>>>();
             var activityActionHelper = new ActivityActionHelper<TKey>(serviceProvider, db, actionLogger, activityActionHelperConfigurationService);
@@ -1214,12 +1209,12 @@ namespace Talrenia.Workflow
             }
         }
 
-        protected virtual Task BeforeRunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, Talrenia.Common.Models.IWorkflow<TKey> workflow)
+        protected virtual Task BeforeRunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, IWorkflow<TKey> workflow)
         {
             return Task.CompletedTask;
         }
 
-        protected virtual Task AfterRunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, Talrenia.Common.Models.IWorkflow<TKey> workflow)
+        protected virtual Task AfterRunActivityActions(SaveActivitiesResult<TKey> saveActivitiesResult, List<IWorkflowTemplateActivity> dbWorkflowTemplateActivity, IWorkflowTemplate workflowTemplate, IWorkflow<TKey> workflow)
         {
             return Task.CompletedTask;
         }

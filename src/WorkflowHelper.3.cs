@@ -12,6 +12,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 {
 	private sealed partial class PluginTemplateScope
 	{
+		public IWorkflowTemplate pluginWorkflowTemplate;
 		/// <summary>
 		/// Sets the ID on the entry's value object itself, so the view model held by the dictionary
 		/// sees the change.
@@ -43,8 +44,8 @@ new int?(pluginWorkflowTemplate.IDWorkflowTemplate);
 		/// equals it when includeStartingActivity is set; with afterTotalSequenceNumber 5, sequence
 		/// 5 passes only with the flag, and 6 passes either way.
 		/// </summary>
-		internal bool IsPendingAfterSequence(ap<IWorkflowTemplateActivity, IWorkflowActivity<TKey>,
-IWorkflowActivityTemplate> x)
+		internal bool IsPendingAfterSequence((IWorkflowTemplateActivity WorkflowTemplateActivity, IWorkflowActivity<TKey> WorkflowActivity,
+IWorkflowActivityTemplate WorkflowActivityTemplate) x)
 		{
 			int?result;
 			int?a;

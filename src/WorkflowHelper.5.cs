@@ -7,9 +7,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Talrenia.Common.Exceptions;
 using Talrenia.Common.Models;
-using Talrenia.EFCore;
 using Talrenia.Workflow.Data;
 
 namespace Talrenia.Workflow

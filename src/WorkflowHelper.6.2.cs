@@ -141,6 +141,32 @@ namespace Talrenia.Workflow
             // database unchanged.
             await db.SaveChangesAsync();
 
+            // The rows of the Template_ tables are copied as well; the save above must come first so
+            // that the new template's generated key can feed these raw SQL inserts.
+            await db.Database.ExecuteSqlRawAsync(@"INSERT INTO dbo.Template_WorkflowActivityTemplate (IDWorkflowTemplate, Code, Description, ActivityDate, ActualTiming, ClosingActivity, Instructions, RelatedLinksKey, UploadRequired)
+                                                SELECT {1} AS IDWorkflowTemplate, Code, Description, ActivityDate, ActualTiming, 0 AS ClosingActivity, Instructions, RelatedLinksKey, UploadRequired
+                                                FROM dbo.Template_WorkflowActivityTemplate
+                                                WHERE IDWorkflowTemplate = {0}", WorkflowTemplateID, newTemplate.IDWorkflowTemplate);
+
+            // copy activity template timings from old to new
+            await db.Database.ExecuteSqlRawAsync(@"INSERT INTO dbo.Template_WorkflowTemplateActivity (IDParentWorkflowTemplate, IDParentWorkflowActivityTemplate, IDWorkflowTemplate, IDWorkflowActivityTemplate, Sequence, HoursFrom, HoursTo)
+                                                SELECT (
+                                                        SELECT IDWorkflowTemplate 
+                                                        FROM Template_WorkflowActivityTemplate 
+                                                        WHERE Template_WorkflowActivityTemplate.IDWorkflowActivityTemplate = Template_WorkflowActivityTemplate_Parent.IDWorkflowActivityTemplate) AS IDParentWorkflowTemplate, 
+	                                                Template_WorkflowActivityTemplate_Parent.IDWorkflowActivityTemplate AS IDParentWorkflowActivityTemplate, 
+	                                                Template_WorkflowActivityTemplate_Parent.IDWorkflowTemplate,
+	                                                Template_WorkflowActivityTemplate.IDWorkflowActivityTemplate,
+	                                                Template_WorkflowTemplateActivity.Sequence,
+	                                                Template_WorkflowTemplateActivity.HoursFrom,
+	                                                Template_WorkflowTemplateActivity.HoursTo
+                                                FROM Template_WorkflowTemplateActivity INNER JOIN Template_WorkflowActivityTemplate 
+	                                                on Template_WorkflowTemplateActivity.IDWorkflowActivityTemplate = Template_WorkflowActivityTemplate.IDWorkflowActivityTemplate INNER JOIN Template_WorkflowActivityTemplate AS Template_WorkflowActivityTemplate_Parent 
+	                                                on Template_WorkflowTemplateActivity.IDParentWorkflowActivityTemplate = Template_WorkflowActivityTemplate_Parent.IDWorkflowActivityTemplate
+
+                                                WHERE Template_WorkflowActivityTemplate_Parent.IDWorkflowTemplate = {0}
+                                                ", WorkflowTemplateID, newTemplate.IDWorkflowTemplate);
+
             // The key is only filled in by the save, so it must be read afterwards.
             return newTemplate.IDWorkflowTemplate;
         }

@@ -7,8 +7,6 @@
  * before, main and after activity actions run, followed by the notification of external systems.
  */
 using Talrenia.Common;
-using Talrenia.Common.Attributes;
-using Talrenia.Workflow.MSSQLModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;
-using Talrenia.Common.PluginInterfaces;
 using Talrenia.Workflow.Abstractions;
 using Talrenia.Workflow.Dtos;
 using Talrenia.Workflow.ViewModels;

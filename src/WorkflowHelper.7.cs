@@ -9,9 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Common.EFCore;
-using Talrenia.Common.Extensions;
 using Talrenia.Common.Models;
-using Talrenia.EFCore.Extensions;
 
 namespace Talrenia.Workflow;
 

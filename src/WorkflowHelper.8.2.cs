@@ -4,11 +4,7 @@ using Microsoft.Extensions.Logging;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Talrenia.Common.EFCore;
-using Talrenia.Common.Exceptions;
-using Talrenia.Common.Extensions;
 using Talrenia.Common.Models;
-    using Talrenia.Common.Services;
-using Talrenia.Common.ViewModels;
 using Talrenia.Workflow.ViewModels;
 
 namespace Talrenia.Workflow;
@@ -77,11 +73,13 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
             return;
         }
 
-        var res = helper.InsertScenario(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), workflowName: null);
+        var res = helper.InsertScenario(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), StatusNote: null);
         res.NewActivities.ToList().ForEach(a => {
             // Tagging each new step with the template ID is what later lets the duplicate check
             // and the reload below find these steps.
             a.Value.PluginWorkflowTemplateID = pluginWorkflowTemplate.IDWorkflowTemplate;
+            // Every inserted activity starts as UNSTARTED, whatever the template data held.
+            a.Value.ActivityStatus = "UNSTARTED";
         });
         workflowActivities.AddRange(res.NewActivities.Select(a => a.Value));
 

@@ -11,7 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using Talrenia.Common;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;
-using Talrenia.EFCore;
 
 namespace Talrenia.Workflow;
 

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Talrenia.Common;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;
-using Talrenia.Common.Service;
 
 namespace Talrenia.Workflow;
 

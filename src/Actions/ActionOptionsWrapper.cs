@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Reinforced.Typings.Attributes;
 using System.Text.Json.Serialization;
-using Talrenia.Workflow.Services;
 
 namespace Talrenia.Workflow.Actions;
 

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
-using Talrenia.Workflow.Entities;
 
 namespace Talrenia.Workflow.Actions;
 

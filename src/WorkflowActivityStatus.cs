@@ -1,0 +1,9 @@
+namespace Talrenia.Workflow
+{
+    /// <summary>
+    /// The mode a generated workflow starts in (GenerateWorkflow's workflowMode).
+    /// </summary>
+    public enum WorkflowActivityStatus
+    {
+    }
+}
