@@ -4,6 +4,7 @@
 using Microsoft.EntityFrameworkCore;
 using Talrenia.Workflow.Data;
 using Talrenia.Workflow.Extensions;
+using Talrenia.Workflow.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("Workflow")
@@ -13,6 +14,7 @@ builder.Services.AddDbContext<WorkflowDbContext<int>>(options =>
     options.UseMySql(connectionString, new MariaDbServerVersion(new Version(10, 11))));
 builder.Services.AddScoped<IWorkflowDbContext<int>>(sp => sp.GetRequiredService<WorkflowDbContext<int>>());
 builder.Services.AddWorkflowApi<int>();
+builder.Services.AddSingleton<IActivityActionHelperConfigurationService<int>, ActivityActionHelperConfigurationService<int>>();
 builder.Services.AddControllers();
 
 var app = builder.Build();

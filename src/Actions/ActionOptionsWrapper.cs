@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Reinforced.Typings.Attributes;
 using System.Text.Json.Serialization;
+using Talrenia.Workflow.Services;
 
 namespace Talrenia.Workflow.Actions;
 

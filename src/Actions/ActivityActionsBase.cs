@@ -28,6 +28,20 @@ public abstract class ActionBase : IActivityAction
     public virtual bool Display => true;
 }
 
+/// <summary>
+/// An action run for an activity: it carries the workflow, activity and template rows it runs for.
+/// </summary>
+public abstract class ActivityActionBase<TKey> : ActionBase
+    where TKey : struct, IEquatable<TKey>
+{
+    protected ActivityActionBaseSettings<TKey> Settings { get; }
+
+    public ActivityActionBase(IServiceProvider serviceProvider, ActivityActionBaseSettings<TKey> settings) : base(serviceProvider, settings)
+    {
+        Settings = settings;
+    }
+}
+
 public abstract class ActivityActionBase<TKey, TOptions> :  ActivityActionBase<TKey>
     where TKey : struct, IEquatable<TKey>
 {

@@ -1,0 +1,73 @@
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Talrenia.Workflow.Actions.Generic;
+using Talrenia.Workflow.Data;
+using Talrenia.Workflow.Services;
+using Xunit;
+
+namespace Talrenia.Workflow.Tests;
+
+public class ActionTests
+{
+    [Fact]
+    public async Task Complete_activity_action_completes_its_target_and_unknown_action_types_are_skipped()
+    {
+        using var factory = new WebApplicationFactory<Program>();
+        using var scope = factory.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var db = sp.GetRequiredService<IWorkflowDbContext<int>>();
+        var suffix = Guid.NewGuid().ToString("N")[..8];
+
+        var template = db.WorkflowTemplate.New();
+        template.Code = "ACT" + suffix;
+        db.WorkflowTemplate.Add(template);
+        var send = db.WorkflowActivityTemplate.New();
+        send.Title = "Send " + suffix;
+        db.WorkflowActivityTemplate.Add(send);
+        var confirm = db.WorkflowActivityTemplate.New();
+        confirm.Title = "Confirm " + suffix;
+        db.WorkflowActivityTemplate.Add(confirm);
+        await db.SaveChangesAsync();
+        var sendStep = db.WorkflowTemplateActivity.New();
+        sendStep.WorkflowTemplateID = template.IDWorkflowTemplate;
+        sendStep.WorkflowActivityTemplateID = send.IDWorkflowActivityTemplate;
+        sendStep.Sequence = 1;
+        db.WorkflowTemplateActivity.Add(sendStep);
+        var workflow = db.Workflow.New();
+        workflow.WorkflowTemplateID = template.IDWorkflowTemplate;
+        workflow.TableName = "Customer";
+        workflow.RecordID = 11;
+        db.Workflow.Add(workflow);
+        await db.SaveChangesAsync();
+        var sendActivity = db.WorkflowActivity.New();
+        sendActivity.WorkflowID = workflow.IDWorkflow;
+        sendActivity.WorkflowActivityTemplateID = send.IDWorkflowActivityTemplate;
+        db.WorkflowActivity.Add(sendActivity);
+        var confirmActivity = db.WorkflowActivity.New();
+        confirmActivity.WorkflowID = workflow.IDWorkflow;
+        confirmActivity.WorkflowActivityTemplateID = confirm.IDWorkflowActivityTemplate;
+        db.WorkflowActivity.Add(confirmActivity);
+        var unknown = db.WorkflowTemplateActivityAction.New();
+        unknown.WorkflowTemplateActivityID = sendStep.IDWorkflowTemplateActivity;
+        unknown.Sequence = 1;
+        unknown.TypeFullName = "No.Such.Action";
+        db.WorkflowTemplateActivityAction.Add(unknown);
+        var complete = db.WorkflowTemplateActivityAction.New();
+        complete.WorkflowTemplateActivityID = sendStep.IDWorkflowTemplateActivity;
+        complete.Sequence = 2;
+        complete.TypeFullName = typeof(CompleteActivityAction<>).FullName;
+        complete.OptionsJson = "{\"ActivityTitle\":\"Confirm " + suffix + "\"}";
+        db.WorkflowTemplateActivityAction.Add(complete);
+        await db.SaveChangesAsync();
+
+        var helper = new ActivityActionHelper<int>(sp, db, sp.GetRequiredService<ILogger<ActivityActionHelper<int>>>(), sp.GetRequiredService<IActivityActionHelperConfigurationService<int>>());
+        await helper.RunActions(template, sendStep, workflow, sendActivity);
+
+        using var check = TestDb.NewContext();
+        var activities = await check.WorkflowActivity.Where(a => a.WorkflowID == workflow.IDWorkflow).ToListAsync();
+        Assert.NotNull(activities.Single(a => a.IDWorkflowActivity == confirmActivity.IDWorkflowActivity).CompletedDate);
+        Assert.Null(activities.Single(a => a.IDWorkflowActivity == sendActivity.IDWorkflowActivity).CompletedDate);
+    }
+}
