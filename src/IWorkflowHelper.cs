@@ -40,6 +40,19 @@ namespace Talrenia.Workflow
     /// Implements the <see cref="Talrenia.Workflow.IWorkflowHelper"/>
     public partial interface IWorkflowHelper<TKey> : IWorkflowHelper where TKey : struct, System.IEquatable<TKey>
     {
+        Task<List<Talrenia.Workflow.ViewModels.WorkflowActivityViewModel<TKey>>> LoadWorkflowActivities(int WorkflowID, bool ShowPaused, System.Threading.CancellationToken cancellationToken = default);
+
+        Task<Talrenia.Workflow.ViewModels.SaveActivitiesResult<TKey>> SaveActivities(IWorkflow<TKey> Workflow, List<Talrenia.Workflow.ViewModels.WorkflowActivityViewModel<TKey>> grdWorkflowActivity);
+
+        Task CompleteActivity(int IDWorkflow, int IDWorkflowActivityTemplate, System.DateTime? setDate = null, int? IDWorkflowActivity = null);
+
+        Task<bool> IsWorkflowComplete(List<IWorkflowActivity<TKey>> Activities);
+
+        Task PlugInSubWorkflowAsync(int workflowActivityIDBeforePlugIn, string pluginTitle);
+
+        Task ReplaceWorkFlow(string TableName, TKey RecordID, int IDWorkflowTemplate, string AddUser, List<int> PrependPluginScenarioIDList = null);
+
+        Task UpdateScenarioStatus(int IDWorkflow, string Status);
     }
     #endregion
 }

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Talrenia.Workflow.Abstractions;
 using Talrenia.Workflow.Dtos;
@@ -454,7 +455,7 @@ public abstract class WorkflowApiControllerBase<TKey> : ControllerBase
         // Use the activity's template ID for completion logic
         await WorkflowHelper.CompleteActivity(
             workflowId, 
-            activity.WorkflowActivityTemplateID.Value, 
+            activity.WorkflowActivityTemplateID, 
             completedDate, 
             activityId);
 
