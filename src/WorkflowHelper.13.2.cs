@@ -156,7 +156,7 @@ namespace Talrenia.Workflow
                         bool shouldRecalculate = true;
                         // In this mode recalculation happens only when something was completed in
                         // this save, or when the current activity still lacks an estimated date.
-                        if (this.RecalculationMode == RecalculationMode.OnActivityCompletionWithCompletedActivities)
+                        if (this.RecalculationMode == EstimatedDateRecalculationMode.OnCompletionOrMissing)
                         {
                             shouldRecalculate =
                                 extraInfo.CompletedActivities.Count > 0 || extraInfo.CurrentWorkflowActivity.EstimatedDate == null;

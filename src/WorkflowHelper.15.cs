@@ -62,7 +62,7 @@ namespace Talrenia.Workflow
                                                                  wat => wat.IDWorkflowActivityTemplate,
                                                                  (wa, wat) => new { wa, wat })
                                                          .Join(db.WorkflowTemplateActivity,
-                                                               x => new { x.wa.WorkflowActivityTemplateID, WorkflowTemplateID = x.wa.PluginWorkflowTemplateID ?? workflowInstance.WorkflowTemplateID },
+                                                               x => new { WorkflowActivityTemplateID = (int?)x.wa.WorkflowActivityTemplateID, WorkflowTemplateID = x.wa.PluginWorkflowTemplateID ?? workflowInstance.WorkflowTemplateID },
                                                                wta => new { wta.WorkflowActivityTemplateID, wta.WorkflowTemplateID },
                                                                (x, wta) => new { x.wa, x.wat, wta })
                                                          .Where(x => x.wa.WorkflowID == completedActivity.WorkflowID 
@@ -101,7 +101,7 @@ namespace Talrenia.Workflow
                                                                  wat => wat.IDWorkflowActivityTemplate,
                                                                  (wa, wat) => new { wa, wat })
                                                          .Join(db.WorkflowTemplateActivity,
-                                                               x => new { x.wa.WorkflowActivityTemplateID, WorkflowTemplateID = x.wa.PluginWorkflowTemplateID ?? workflowInstance.WorkflowTemplateID },
+                                                               x => new { WorkflowActivityTemplateID = (int?)x.wa.WorkflowActivityTemplateID, WorkflowTemplateID = x.wa.PluginWorkflowTemplateID ?? workflowInstance.WorkflowTemplateID },
                                                                wta => new { wta.WorkflowActivityTemplateID, wta.WorkflowTemplateID },
                                                                (x, wta) => new { x.wa, x.wat, wta })
                                                          .Where(x => x.wa.WorkflowID == completedActivity.WorkflowID 

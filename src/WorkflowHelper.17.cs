@@ -112,7 +112,7 @@ namespace Talrenia.Workflow
                                                              // sides are cast to int? with the same property
                                                              // names because C# join keys must be anonymous types
                                                              // of the same shape.
-                                                             WorkflowActivity.WorkflowActivityTemplateID,
+                                                             WorkflowActivityTemplateID = (int?)WorkflowActivity.WorkflowActivityTemplateID,
                                                              WorkflowTemplateID = (int?)(WorkflowActivity.PluginWorkflowTemplateID ?? wf.WorkflowTemplateID)
                                                          }
                                                          equals new

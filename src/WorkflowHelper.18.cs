@@ -29,12 +29,12 @@ namespace Talrenia.Workflow
 			try
 			{
             // FirstAsync throws if the record has no workflow; the catch rolls back and rethrows.
-            Common.Models.IWorkflow<TKey> oldWorkflow = await this.db.Workflow.Where(a => a.RecordID.Equals(RecordID) && a.TableName == TableName).FirstAsync();
+            IWorkflow<TKey> oldWorkflow = await this.db.Workflow.Where(a => a.RecordID.Equals(RecordID) && a.TableName == TableName).FirstAsync();
 			int newWorkFlowId = await CreateWorkflow(TableName, RecordID, IDWorkflowTemplate, DateTime.Today, AddUser, PrependPluginScenarioIDList);
 			// Saves pending changes so the queries below can read the new workflow's rows.
 			await db.SaveChangesAsync();
 
-            Common.Models.IWorkflow<TKey> workflow = await this.db.Workflow.Where(a => a.IDWorkflow == newWorkFlowId).FirstAsync();
+            IWorkflow<TKey> workflow = await this.db.Workflow.Where(a => a.IDWorkflow == newWorkFlowId).FirstAsync();
             List<WorkflowActivityViewModel<TKey>> activities1 = await this.LoadWorkflowActivities(workflow.IDWorkflow, true);
             WorkflowHelperInMemory<TKey> in_memory = new WorkflowHelperInMemory<TKey>();
             // The tree must be set before ActivitySetComplete is called in the loop.

@@ -103,11 +103,11 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
          FirstOrDefault(db.WorkflowActivity.GetSet()
                           .Include(a => a.Workflow)
                           .Include(a => a.WorkflowActivityTemplate)
-                          .Where(a => a.IDWorkflow == IDWorkflow
-                                      && a.IDWorkflowActivityTemplate ==
+                          .Where(a => a.WorkflowID == IDWorkflow
+                                      && a.WorkflowActivityTemplateID ==
                                       IDWorkflowActivityTemplate), wa =>
             wa.WorkflowActivityTemplate.IDWorkflowActivityTemplate ==
-            wa.IDWorkflowActivityTemplate);
+            wa.WorkflowActivityTemplateID);
 
       // When no activity matches, nothing is saved and no error is raised.
       if (null != workflowActivity)
@@ -149,7 +149,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
    {
       var AreActivitiesComplete = false;
 
-      var ids = Activities.Select(a => a.IDWorkflowActivityTemplate).Distinct().ToList();
+      var ids = Activities.Select(a => a.WorkflowActivityTemplateID).Distinct().ToList();
       // Templates are loaded only for the activity template IDs present in the list, because
       // ClosingActivity lives on the template rather than the activity.
       var activityTemplates = await db.WorkflowActivityTemplate.Where(a => ids.Contains(a.IDWorkflowActivityTemplate)).ToListAsync();
@@ -161,7 +161,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
              Activities.Join(activityTemplates,
                              activity =>
                                 (int?)activity
-                                   .IDWorkflowActivityTemplate,
+                                   .WorkflowActivityTemplateID,
                              template => new int?(template.IDWorkflowActivityTemplate),
                              (activity, template) => new {activity, template})
                        .Where(a =>
@@ -184,7 +184,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
    {
       // The first "Current" activity of this workflow is taken; the method expects one to exist.
       // Its status and date are read in memory from the loaded collection, not from the database.
-      var activity = Workflow.WorkflowActivity.Where(a => a.IDWorkflow == Workflow.IDWorkflow && a.ActivityStatus == "Current").FirstOrDefault();
+      var activity = Workflow.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow && a.ActivityStatus == "Current").FirstOrDefault();
       foreach (var a2 in Workflow.WorkflowActivity)
       {
          // Only direct children, linked through ParentWorkflowActivityID, are completed.

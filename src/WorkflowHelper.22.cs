@@ -13,6 +13,7 @@ using Talrenia.Workflow.ViewModels;
 using Talrenia.Workflow.Actions;
 using Talrenia.Workflow.Helpers;
 using Talrenia.Workflow.Data;
+using Talrenia.Workflow.Services;
 
 namespace Talrenia.Workflow
 {

@@ -98,7 +98,7 @@ namespace Talrenia.Workflow
                     // Both ends of a link must be activities of the source template; an end
                     // outside it throws here and the whole copy is abandoned unsaved.
                     newLink.WorkflowTemplateActivity = activityTemplates[existingLink.WorkflowTemplateActivityID];
-                    newLink.BlocksWorkflowTemplateActivity = activityTemplates[existingLink.BlocksWorkflowTemplateActivityID];
+                    newLink.BlocksWorkflowTemplateActivityLink = activityTemplates[existingLink.BlocksWorkflowTemplateActivityID];
                     db.WorkflowTemplateWorkflowTemplateActivityBlockingLink.Add(newLink);
                 }
 
@@ -108,7 +108,7 @@ namespace Talrenia.Workflow
                     var newLink = db.WorkflowTemplateWorkflowTemplateActivityCompletionLink.New();
                     Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingLink, newLink, new string[] { nameof(existingLink.IDWorkflowTemplateWorkflowTemplateActivityCompletionLink), nameof(existingLink.AddDate), nameof(existingLink.AddUser), nameof(existingLink.ChangeUser), nameof(existingLink.ChangeDate) });
                     newLink.WorkflowTemplateActivity = activityTemplates[existingLink.WorkflowTemplateActivityID];
-                    newLink.CompletesWorkflowTemplateActivity = activityTemplates[existingLink.CompletesWorkflowTemplateActivityID];
+                    newLink.WorkflowTemplateActivity1 = activityTemplates[existingLink.CompletesWorkflowTemplateActivityID];
                     db.WorkflowTemplateWorkflowTemplateActivityCompletionLink.Add(newLink);
                 }
 
@@ -130,7 +130,7 @@ namespace Talrenia.Workflow
             foreach (var existingLink in existingParentLinks)
             {
                 var newLink = db.WorkflowTemplateValidParentLink.New();
-                Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingLink, newLink, new string[] { nameof(existingLink.IDWorkflowTemplateValidParentLink), nameof(existingLink.AddDate), nameof(existingLink.AddUser), nameof(existingLink.ChangeUser), nameof(existingLink.ChangeDate) });
+                Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingLink, newLink, new string[] { nameof(existingLink.IDScenarioTemplateValidParentLink), nameof(existingLink.AddDate), nameof(existingLink.AddUser), nameof(existingLink.ChangeUser), nameof(existingLink.ChangeDate) });
                 // Only the owning template is redirected; whatever parent the link names is copied
                 // as it was.
                 newLink.WorkflowTemplate = newTemplate;

@@ -57,7 +57,7 @@ namespace Talrenia.Workflow
             // First throws InvalidOperationException when no loaded activity matches the template
             // and optional activity ID.
             var ActivityToComplete = workflowActivityViewModels
-                .Where(a => a.IDWorkflowActivityTemplate == IDWorkflowActivityTemplate
+                .Where(a => a.WorkflowActivityTemplateID == IDWorkflowActivityTemplate
                     && (IDWorkflowActivity != null ? a.IDWorkflowActivity == IDWorkflowActivity : true)
                 )
                 .First();

@@ -52,10 +52,10 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
         // A step without a loaded workflow cannot be extended and is treated as a hard error.
         var workflow = workflowActivity.Workflow ?? throw new ArgumentNullException("Workflow");
 
-        var scenarioActivities = await GetScenarioActivitiesData(pluginWorkflowTemplate.IDWorkflowTemplate);
+        var scenarioActivities = await GetScenarioActivitiesData(pluginWorkflowTemplate.IDWorkflowTemplate, null);
 
         var helper = new WorkflowHelperInMemory<TKey>();
-        var workflowActivities = await LoadWorkflowActivities(workflow.IDWorkflow, asNoTracking: true);
+        var workflowActivities = await LoadWorkflowActivities(workflow.IDWorkflow, true);
         helper.SetDataTree(workflowActivities.ToArray());
 
         // check if no other activity...
