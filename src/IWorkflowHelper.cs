@@ -44,7 +44,7 @@ namespace Talrenia.Workflow
 
         Task<Talrenia.Workflow.ViewModels.SaveActivitiesResult<TKey>> SaveActivities(IWorkflow<TKey> Workflow, List<Talrenia.Workflow.ViewModels.WorkflowActivityViewModel<TKey>> grdWorkflowActivity);
 
-        Task CompleteActivity(int IDWorkflow, int IDWorkflowActivityTemplate, System.DateTime? setDate = null, int? IDWorkflowActivity = null);
+        Task CompleteActivity(int IDWorkflow, int IDWorkflowActivityTemplate, int? IDWorkflowActivity = null, System.DateTime? setDate = null);
 
         Task<bool> IsWorkflowComplete(List<IWorkflowActivity<TKey>> Activities);
 

@@ -29,7 +29,7 @@ namespace Talrenia.Workflow
         /// that have no database ID yet, so they are resolved through parentLinks after the first
         /// save.
         /// </summary>
-        public async Task<SaveActivitiesResult<TKey>> SaveActivitiesAsync(IWorkflow<TKey> Workflow, List<WorkflowActivityViewModel<TKey>> grdWorkflowActivity)
+        public async Task<SaveActivitiesResult<TKey>> SaveActivities(IWorkflow<TKey> Workflow, List<WorkflowActivityViewModel<TKey>> grdWorkflowActivity)
         {
 
             // When updates are not allowed nothing is read or written, and the result carries

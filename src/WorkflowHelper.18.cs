@@ -30,7 +30,7 @@ namespace Talrenia.Workflow
 			{
             // FirstAsync throws if the record has no workflow; the catch rolls back and rethrows.
             IWorkflow<TKey> oldWorkflow = await this.db.Workflow.Where(a => a.RecordID.Equals(RecordID) && a.TableName == TableName).FirstAsync();
-			int newWorkFlowId = await CreateWorkflow(TableName, RecordID, IDWorkflowTemplate, DateTime.Today, AddUser, PrependPluginScenarioIDList);
+			int newWorkFlowId = await StartWorkflow(IDWorkflowTemplate, TableName, RecordID, DateTime.Today, PrependPluginScenarioIDList);
 			// Saves pending changes so the queries below can read the new workflow's rows.
 			await db.SaveChangesAsync();
 
@@ -62,7 +62,7 @@ namespace Talrenia.Workflow
             // Guards against deleting the workflow that was just created.
             if (oldWorkflow.IDWorkflow != newWorkFlowId)
             {
-                await DeleteWorkflow(oldWorkflow.IDWorkflow);
+                await DeleteWorkflowByIDAsync(oldWorkflow.IDWorkflow);
             }
             await db.SaveChangesAsync();
             trans?.Commit();

@@ -21,6 +21,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       public IWorkflowActivity<TKey> WorkflowActivity { get; set; }
       public IWorkflowActivityTemplate WorkflowActivityTemplate { get; set; }
       public IWorkflowTemplate? PluginWorkflowTemplate { get; set; }
+      public WorkflowData() { }
       public WorkflowData(IWorkflow<TKey> workflow, IWorkflowActivity<TKey> workflowActivity, IWorkflowActivityTemplate workflowActivityTemplate)
       {
          this.Workflow = workflow;

@@ -36,7 +36,7 @@ namespace Talrenia.Workflow
                 // already completed. Every call uses one DateTime.Now read per iteration, so
                 // timestamps rise slightly across activities.
                 foreach (var d in dataS)
-                    await CompleteActivity(d.a.WorkflowID, d.at.IDWorkflowActivityTemplate, DateTime.Now, null);
+                    await CompleteActivity(d.a.WorkflowID, d.at.IDWorkflowActivityTemplate, null, DateTime.Now);
             }
         }
     }

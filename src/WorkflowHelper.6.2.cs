@@ -112,14 +112,14 @@ namespace Talrenia.Workflow
                     db.WorkflowTemplateWorkflowTemplateActivityCompletionLink.Add(newLink);
                 }
 
-                var existingActions = await db.WorkflowTemplateActivityAction.AsNoTracking().Where(a => existingActivityIDs.Contains(a.WorkflowTemplateActivityID)).ToListAsync();
+                var existingActions = await db.WorkflowTemplateActivityAction.AsNoTracking().Where(a => existingActivityIDs.Contains(a.WorkflowTemplateActivityID.Value)).ToListAsync();
                 foreach (var existingAction in existingActions)
                 {
                     var newAction = db.WorkflowTemplateActivityAction.New();
                     Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingAction, newAction, new string[] { nameof(existingAction.IDWorkflowTemplateActivityAction), nameof(existingAction.AddDate), nameof(existingAction.AddUser), nameof(existingAction.ChangeUser), nameof(existingAction.ChangeDate) });
                     // Actions follow the same rule as links: their activity must be in the
                     // dictionary.
-                    newAction.WorkflowTemplateActivity = activityTemplates[existingAction.WorkflowTemplateActivityID];
+                    newAction.WorkflowTemplateActivity = activityTemplates[existingAction.WorkflowTemplateActivityID.Value];
                     db.WorkflowTemplateActivityAction.Add(newAction);
                 }
             }

@@ -52,7 +52,7 @@ public partial class WorkflowHelper<TKey>
         // such as two at 1, keep their TotalSequence order.
         var firstActivity = activities
             .Where(a => a.at.ReadOnly == false && a.at.Executor == null)
-            .OrderBy(a => a.at.ActivitySequence)
+            .OrderBy(a => a.at.Sequence)
             .FirstOrDefault();
 
         // With no match, nothing is completed and no error is raised.

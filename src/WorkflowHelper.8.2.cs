@@ -52,7 +52,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
         // A step without a loaded workflow cannot be extended and is treated as a hard error.
         var workflow = workflowActivity.Workflow ?? throw new ArgumentNullException("Workflow");
 
-        var scenarioActivities = await GetScenarioActivitiesData(pluginWorkflowTemplate.IDWorkflowTemplate, null);
+        var scenarioActivities = await DumpTemplateActivities(pluginWorkflowTemplate.IDWorkflowTemplate);
 
         var helper = new WorkflowHelperInMemory<TKey>();
         var workflowActivities = await LoadWorkflowActivities(workflow.IDWorkflow, true);

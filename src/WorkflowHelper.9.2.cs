@@ -31,8 +31,8 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
             var workflow = await db.Workflow
                 .FirstAsync(a => a.RecordID.Equals(RecordID) && a.TableName == TableName);
 
-            int newWorkFlowId = await CreateWorkflow(
-                TableName!, RecordID, IDWorkflowTemplate, DateTime.Today, AddUser!, PrependPluginScenarioIDList);
+            int newWorkFlowId = await StartWorkflow(
+                IDWorkflowTemplate, TableName!, RecordID, DateTime.Today, PrependPluginScenarioIDList);
 
             // Saved here so the new workflow and its activities exist in the database before they
             // are loaded back.
@@ -79,7 +79,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
             // Skips deletion when creation returned the same ID, so the workflow just saved is not
             // removed.
             if (workflow.IDWorkflow != newWorkFlowId)
-                await this.DeleteWorkflow(workflow.IDWorkflow);
+                await this.DeleteWorkflowByIDAsync(workflow.IDWorkflow);
 
             await db.SaveChangesAsync();
 

@@ -456,8 +456,8 @@ public abstract class WorkflowApiControllerBase<TKey> : ControllerBase
         await WorkflowHelper.CompleteActivity(
             workflowId, 
             activity.WorkflowActivityTemplateID, 
-            completedDate, 
-            activityId);
+            activityId,
+            completedDate);
 
         // Get updated activities to find next one
         var updatedActivities = await WorkflowHelper.LoadWorkflowActivities(workflowId, false, cancellationToken);

@@ -37,6 +37,8 @@ namespace Talrenia.Workflow.Data
 
 		GenericDbSet<IWorkflowTemplate> WorkflowTemplate { get; }
 
+		GenericDbSet<IWorkflowActivityStageTitle> WorkflowActivityStageTitle { get; }
+
 		GenericDbSet<IWorkflowTemplateActivity> WorkflowTemplateActivity { get; }
 
 		GenericDbSet<IWorkflowTemplateActivityAction> WorkflowTemplateActivityAction { get; }

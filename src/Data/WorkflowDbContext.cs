@@ -29,6 +29,8 @@ namespace Talrenia.Workflow.Data
 		public GenericDbSet<IWorkflowTemplateWorkflowTemplateActivityBlockingLink> WorkflowTemplateWorkflowTemplateActivityBlockingLink => Generic<IWorkflowTemplateWorkflowTemplateActivityBlockingLink, WorkflowTemplateWorkflowTemplateActivityBlockingLink>();
 		public GenericDbSet<IWorkflowTemplateWorkflowTemplateActivityCompletionLink> WorkflowTemplateWorkflowTemplateActivityCompletionLink => Generic<IWorkflowTemplateWorkflowTemplateActivityCompletionLink, WorkflowTemplateWorkflowTemplateActivityCompletionLink>();
 
+		public GenericDbSet<IWorkflowActivityStageTitle> WorkflowActivityStageTitle => Generic<IWorkflowActivityStageTitle, WorkflowActivityStageTitle>();
+
 		private GenericDbSet<T> Generic<T, TEntity>() where T : class where TEntity : class, T, new()
 			=> new GenericDbSet<T, TEntity>(Set<TEntity>());
 
@@ -42,7 +44,7 @@ namespace Talrenia.Workflow.Data
 			modelBuilder.Entity<WorkflowActivity<TKey>>(e =>
 			{
 				e.ToTable("WorkflowActivity").HasKey(x => x.IDWorkflowActivity);
-				e.HasOne(x => x.Workflow).WithMany().HasForeignKey(x => x.WorkflowID);
+				e.HasOne(x => x.Workflow).WithMany(x => x.WorkflowActivity).HasForeignKey(x => x.WorkflowID);
 				e.HasOne(x => x.ParentWorkflowActivity).WithMany().HasForeignKey(x => x.ParentWorkflowActivityID).OnDelete(DeleteBehavior.ClientSetNull);
 				e.HasOne(x => x.PluginWorkflowTemplate).WithMany().HasForeignKey(x => x.PluginWorkflowTemplateID).OnDelete(DeleteBehavior.ClientSetNull);
 				e.HasOne(x => x.WorkflowActivityTemplate).WithMany().HasForeignKey(x => x.WorkflowActivityTemplateID).OnDelete(DeleteBehavior.Restrict);
@@ -60,6 +62,7 @@ namespace Talrenia.Workflow.Data
 				e.HasOne(x => x.CompletesWorkflowActivity).WithMany().HasForeignKey(x => x.CompletesWorkflowActivityID);
 			});
 			modelBuilder.Entity<WorkflowActivityTemplate>(e => e.ToTable("WorkflowActivityTemplate").HasKey(x => x.IDWorkflowActivityTemplate));
+			modelBuilder.Entity<WorkflowActivityStageTitle>(e => e.ToTable("WorkflowActivityStageTitle").HasKey(x => x.WorkflowActivityStageTitleKey));
 			modelBuilder.Entity<WorkflowActivityTemplateRoleLink>(e =>
 			{
 				e.ToTable("WorkflowActivityTemplateRoleLink").HasKey(x => x.IDWorkflowActivityTemplateRoleLink);

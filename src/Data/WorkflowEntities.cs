@@ -35,6 +35,9 @@ namespace Talrenia.Workflow.Data
 		public int WorkflowTemplateID { get; set; }
 		public int? CurrentWorkflowActivityID { get; set; }
 		public int? CurrentWorkflowActivityTemplateID { get; set; }
+		public string? TimezoneInfoId { get; set; }
+		public List<WorkflowActivity<TKey>> WorkflowActivity { get; set; } = new();
+		IEnumerable<IWorkflowActivity<TKey>> IWorkflow<TKey>.WorkflowActivity => WorkflowActivity;
 	}
 
 	public class WorkflowActivity<TKey> : AuditEntity, IWorkflowActivity<TKey> where TKey : struct, IEquatable<TKey>
@@ -69,6 +72,9 @@ namespace Talrenia.Workflow.Data
 		IWorkflowActivityTemplate IWorkflowActivity<TKey>.WorkflowActivityTemplate { get => WorkflowActivityTemplate!; set => WorkflowActivityTemplate = (WorkflowActivityTemplate?)value; }
 		public int WorkflowActivityTemplateID { get; set; }
 		public int WorkflowID { get; set; }
+		public string? CompletedBy { get; set; }
+		public DateTime? AssignedDate { get; set; }
+		public string? WorkflowActivityStageTitle { get; set; }
 	}
 
 	public class WorkflowActivityBlockingLink<TKey> : AuditEntity, IWorkflowActivityBlockingLink<TKey> where TKey : struct, IEquatable<TKey>
@@ -113,6 +119,17 @@ namespace Talrenia.Workflow.Data
 		public bool SysFlag { get; set; }
 		public string? Title { get; set; }
 		public bool TodayOnly { get; set; }
+		public int? BackfillDays { get; set; }
+		public int? BackfillHours { get; set; }
+		public int HoursFrom { get; set; }
+		public string? WorkflowActivityStageTitle { get; set; }
+		public bool ReadOnly { get; set; }
+		public string? Executor { get; set; }
+	}
+
+	public class WorkflowActivityStageTitle : AuditEntity, IWorkflowActivityStageTitle
+	{
+		public string WorkflowActivityStageTitleKey { get; set; } = "";
 	}
 
 	public class WorkflowActivityTemplateRoleLink : AuditEntity, IWorkflowActivityTemplateRoleLink

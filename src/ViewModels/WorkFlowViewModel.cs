@@ -46,6 +46,8 @@ namespace Talrenia.Workflow.ViewModels
 
         [JsonIgnore]
         public ICollection<IWorkflowActivity<TKey>> WorkflowActivity { get; set; }
+        IEnumerable<IWorkflowActivity<TKey>> IWorkflow<TKey>.WorkflowActivity => WorkflowActivity;
+        public string? TimezoneInfoId { get; set; }
         public string? WorkflowStatusSys { get; set; }
 
         [JsonIgnore]

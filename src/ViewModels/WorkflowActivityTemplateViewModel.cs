@@ -59,5 +59,11 @@ namespace Talrenia.Workflow.ViewModels
         public DateTime? AddDate { get; set; }
         public string? ChangeUser { get; set; }
         public DateTime? ChangeDate { get; set; }
+        public int? BackfillDays { get; set; }
+        public int? BackfillHours { get; set; }
+        public int HoursFrom { get; set; }
+        public string? WorkflowActivityStageTitle { get; set; }
+        public bool ReadOnly { get; set; }
+        public string? Executor { get; set; }
     }
 }

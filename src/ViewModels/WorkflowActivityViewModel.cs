@@ -90,5 +90,67 @@ namespace Talrenia.Workflow.ViewModels
         public DateTime? AddDate { get; set; }
         public string? ChangeUser { get; set; }
         public DateTime? ChangeDate { get; set; }
+        public string? WorkflowActivityStageTitle { get; set; }
+
+        /// <summary>
+        /// Stage title the grid is sorted by first.
+        /// </summary>
+        public string? WorkflowActivityStageTitleTitle { get; set; }
+
+        public bool IsCompleted => CompletedDate != null;
+        public bool IsSkipped => SkippedDate != null;
+        public bool IsStarted => StartedDate != null;
+        public string Status => IsSkipped ? "Skipped" : IsCompleted ? "Completed" : IsStarted ? "Started" : "Not Started";
+
+        /// <summary>
+        /// The skipped date as the grid binds it; posting the grid back saves it as SkippedDate.
+        /// </summary>
+        public DateTime? SkippedDateBinding { get => SkippedDate; set => SkippedDate = value; }
+
+        /// <summary>
+        /// Position in the loaded grid, set by <see cref="CreateOrderBy"/>.
+        /// </summary>
+        public int DisplayOrder { get; set; }
+
+        /// <summary>
+        /// Depth below the top level, set by <see cref="SetIndentLevel"/>.
+        /// </summary>
+        public int IndentLevel { get; set; }
+
+        private WorkflowActivityViewModel<TKey>? parent;
+
+        /// <summary>
+        /// The parent row in the same grid; setting it also lists this row among the parent's children.
+        /// </summary>
+        [JsonIgnore]
+        public WorkflowActivityViewModel<TKey>? Parent
+        {
+            get => parent;
+            set
+            {
+                parent?.ChildrenActivities.Remove(this);
+                parent = value;
+                parent?.ChildrenActivities.Add(this);
+            }
+        }
+
+        [JsonIgnore]
+        public List<WorkflowActivityViewModel<TKey>> ChildrenActivities { get; } = new();
+
+        public static void CreateOrderBy(List<WorkflowActivityViewModel<TKey>> activities)
+        {
+            for (int i = 0; i < activities.Count; i++)
+                activities[i].DisplayOrder = i;
+        }
+
+        public static void SetIndentLevel(List<WorkflowActivityViewModel<TKey>> activities)
+        {
+            foreach (var activity in activities)
+            {
+                activity.IndentLevel = 0;
+                for (var p = activity.Parent; p != null && p != activity; p = p.Parent)
+                    activity.IndentLevel++;
+            }
+        }
     }
 }
