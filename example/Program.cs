@@ -2,6 +2,7 @@
 // The connection string comes from appsettings.json (ConnectionStrings:Workflow) and can be
 // overridden by the environment variable ConnectionStrings__Workflow.
 using Microsoft.EntityFrameworkCore;
+using Talrenia.Workflow;
 using Talrenia.Workflow.Data;
 using Talrenia.Workflow.Extensions;
 using Talrenia.Workflow.Services;
@@ -15,6 +16,8 @@ builder.Services.AddDbContext<WorkflowDbContext<int>>(options =>
 builder.Services.AddScoped<IWorkflowDbContext<int>>(sp => sp.GetRequiredService<WorkflowDbContext<int>>());
 builder.Services.AddWorkflowApi<int>();
 builder.Services.AddSingleton<IActivityActionHelperConfigurationService<int>, ActivityActionHelperConfigurationService<int>>();
+builder.Services.AddScoped<IWorkflowHelper<int>>(sp => new WorkflowHelper<int>(sp.GetRequiredService<IWorkflowDbContext<int>>(), sp,
+    sp.GetRequiredService<ILoggerFactory>().CreateLogger<WorkflowHelper<int>>()));
 builder.Services.AddControllers();
 
 var app = builder.Build();

@@ -85,11 +85,10 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       var (parent, workflowActivityIDs) =
           await GetWorkflowParentActivityPairs(RecordID, TableName, ActivityTemplateIDs);
 
-      // Only activities whose IDs came from the parent lookup are returned, with their workflow,
-      // checklist and template loaded for callers.
+      // Only activities whose IDs came from the parent lookup are returned, with their workflow
+      // and template loaded for callers.
       return await db.WorkflowActivity.GetSet()
        .Include(a => a.Workflow)
-       .Include(a => a.CheckList)
        .Include(a => a.WorkflowActivityTemplate)
        .Where(a => workflowActivityIDs.Contains(a.IDWorkflowActivity))
        .ToListAsync(); // Keep as IList/List for backward compatibility.

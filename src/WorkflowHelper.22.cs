@@ -225,7 +225,7 @@ namespace Talrenia.Workflow
                 // and converted to UTC. For example, 10:00 in a UTC+1 zone becomes 09:00.
                 DateTime? parentEstimatedDate = grdWorkflowActivity.FirstOrDefault(a => a.ActivityTitle == "_Start Workflow")?.EstimatedDate ?? Workflow.StartDate;
                 TimeZoneInfo timezoneInfo = TimeZoneInfo.FindSystemTimeZoneById(Workflow.TimezoneInfoId ?? TimeZoneInfo.Local.Id);
-                parentEstimatedDate = parentEstimatedDate == null ? null : TimeZoneInfo.ConvertTime(parentEstimatedDate.Value, timezoneInfo, TimeZoneInfo.Utc);
+                parentEstimatedDate = parentEstimatedDate == null ? null : TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(parentEstimatedDate.Value, DateTimeKind.Unspecified), timezoneInfo, TimeZoneInfo.Utc);
                 // The loop runs by Sequence so that a parent's estimate is set before its children
                 // read it through ParentWorkflowActivityID.
                 foreach (var activity in grdWorkflowActivity.OrderBy(a => a.Sequence).ThenBy(a => a.ParentWorkflowActivityID))

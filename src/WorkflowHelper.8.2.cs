@@ -73,7 +73,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
             return;
         }
 
-        var res = helper.InsertScenario(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), StatusNote: null);
+        var res = helper.InsertScenario<WorkflowActivityViewModel<TKey>>(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), StatusNote: null);
         res.NewActivities.ToList().ForEach(a => {
             // Tagging each new step with the template ID is what later lets the duplicate check
             // and the reload below find these steps.

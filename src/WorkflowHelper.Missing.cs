@@ -19,6 +19,27 @@ namespace Talrenia.Workflow
         }
 
         /// <summary>
+        /// The first row of the query that also passes the in-memory predicate, or null.
+        /// </summary>
+        private static T? FirstOrDefault<T>(IQueryable<T> query, Func<T, bool> predicate) where T : class
+            => query.AsEnumerable().FirstOrDefault(predicate);
+
+        /// <summary>
+        /// The workflow a record's activities of the given templates belong to, and those
+        /// activities' IDs.
+        /// </summary>
+        private async Task<(int? parent, List<int> workflowActivityIDs)> GetWorkflowParentActivityPairs(int RecordID, string TableName, List<int>? ActivityTemplateIDs)
+        {
+            var activities = await FindWorkflowConfigAsync(RecordID, TableName, ActivityTemplateIDs ?? new List<int>());
+            return (activities.Select(a => (int?)a.WorkflowID).FirstOrDefault(), activities.Select(a => a.IDWorkflowActivity).ToList());
+        }
+
+        /// <summary>
+        /// A cancelled workflow keeps its status.
+        /// </summary>
+        protected virtual bool AllowsScenarioUpdates(IWorkflow<TKey> workflow) => workflow.WorkflowStatusSys != "Cancelled";
+
+        /// <summary>
         /// Whether LoadWorkflowActivities fills estimated dates from the activity templates'
         /// backfill offsets; true for every existing workflow.
         /// </summary>

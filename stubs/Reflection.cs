@@ -7,7 +7,8 @@ namespace Talrenia.Common.Helpers
     {
         /// <summary>
         /// Copies every readable public property of source onto the writable public property of the
-        /// same name on target, when the value fits its type; the names in excluded are skipped.
+        /// same name on target, when the value fits its type; the names in excluded are skipped, and
+        /// so are navigations and collections (any class or interface type other than string).
         /// </summary>
         public static void ReflectionCopy(this object source, object target, params string[] excluded)
         {
@@ -19,8 +20,10 @@ namespace Talrenia.Common.Helpers
                 if (!property.CanRead || property.GetIndexParameters().Length > 0 || excluded.Contains(property.Name)
                     || !targetProperties.TryGetValue(property.Name, out var targetProperty))
                     continue;
-                var value = property.GetValue(source);
                 var targetType = targetProperty.PropertyType;
+                if (targetType != typeof(string) && !targetType.IsValueType)
+                    continue;
+                var value = property.GetValue(source);
                 if (value == null)
                 {
                     if (!targetType.IsValueType || Nullable.GetUnderlyingType(targetType) != null)

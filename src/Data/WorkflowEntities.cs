@@ -75,6 +75,7 @@ namespace Talrenia.Workflow.Data
 		public string? CompletedBy { get; set; }
 		public DateTime? AssignedDate { get; set; }
 		public string? WorkflowActivityStageTitle { get; set; }
+		public string? ActivityStatus { get; set; }
 	}
 
 	public class WorkflowActivityBlockingLink<TKey> : AuditEntity, IWorkflowActivityBlockingLink<TKey> where TKey : struct, IEquatable<TKey>

@@ -23,6 +23,8 @@ namespace Talrenia.Workflow.Models
 		System.DateTime? AssignedDate { get; set; }
 
 		System.String WorkflowActivityStageTitle { get; set; }
+
+		System.String ActivityStatus { get; set; }
 	}
 
 	public partial interface IWorkflowActivityTemplate

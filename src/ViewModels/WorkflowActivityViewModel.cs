@@ -91,6 +91,7 @@ namespace Talrenia.Workflow.ViewModels
         public string? ChangeUser { get; set; }
         public DateTime? ChangeDate { get; set; }
         public string? WorkflowActivityStageTitle { get; set; }
+        public string? ActivityStatus { get; set; }
 
         /// <summary>
         /// Stage title the grid is sorted by first.
