@@ -6,6 +6,7 @@ using Talrenia.Workflow;
 using Talrenia.Workflow.Abstractions;
 using Talrenia.Workflow.Controllers;
 using Talrenia.Workflow.Data;
+using Talrenia.Workflow.Dtos;
 using Talrenia.Workflow.ViewModels;
 
 public class WorkflowController : WorkflowApiControllerBase<int>
@@ -25,6 +26,14 @@ public class WorkflowController : WorkflowApiControllerBase<int>
 
     protected override async Task<WorkFlowViewModel<int>?> GetWorkflowByIdAsync(int workflowId, CancellationToken cancellationToken)
         => ToViewModel(await db.Workflow.Where(a => a.IDWorkflow == workflowId).FirstOrDefaultAsync(cancellationToken));
+
+    /// <summary>
+    /// Every active plug-in scenario template can be inserted below any activity.
+    /// </summary>
+    protected override Task<List<WorkflowTemplateDto>> GetAvailablePluginScenariosAsync(int workflowId, int activityId, CancellationToken cancellationToken)
+        => db.WorkflowTemplate.Where(a => a.PluginScenario && a.Active)
+            .Select(a => new WorkflowTemplateDto { TemplateId = a.IDWorkflowTemplate, Code = a.Code, Title = a.Description ?? a.Code, Description = a.Description, IsPlugin = true })
+            .ToListAsync(cancellationToken);
 
     private static WorkFlowViewModel<int>? ToViewModel(Talrenia.Workflow.Models.IWorkflow<int>? workflow)
     {

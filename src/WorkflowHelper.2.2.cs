@@ -207,11 +207,13 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       var Workflow =
          await db.Workflow.Where(a => a.IDWorkflow == IDWorkflow).FirstAsync();
 
-      // The status is changed only on the tracked entity. No save happens here, so the change is
-      // persisted when the caller saves.
+      // The pause flag and date follow the status, and the change is saved here.
       if (AllowsScenarioUpdates(Workflow)){
          Workflow.WorkflowStatusSys = Status;
+         Workflow.Paused = Status == WorkflowStatus.Paused;
+         Workflow.PausedDate = Workflow.Paused ? DateTime.Now : null;
       }
+      await db.SaveChangesAsync();
    }
 
    public virtual async Task CompleteScenario(int IDWorkflow, DateTime? CompletedDate)

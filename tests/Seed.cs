@@ -6,9 +6,12 @@ namespace Talrenia.Workflow.Tests;
 public static class Seed
 {
     /// <summary>A template with one top-level step per title, in that order; returns its ID.</summary>
-    public static async Task<int> TemplateAsync(IWorkflowDbContext<int> db, params string[] titles)
+    public static Task<int> TemplateAsync(IWorkflowDbContext<int> db, params string[] titles) => TemplateAsync(db, false, titles);
+
+    public static async Task<int> TemplateAsync(IWorkflowDbContext<int> db, bool pluginScenario, params string[] titles)
     {
         var template = db.WorkflowTemplate.New();
+        template.PluginScenario = pluginScenario;
         template.Code = "T" + Guid.NewGuid().ToString("N")[..10];
         template.Active = true;
         db.WorkflowTemplate.Add(template);

@@ -170,6 +170,7 @@ public abstract class WorkflowApiControllerBase<TKey> : ControllerBase
 
         var resumedDate = DateTime.Now;
         await UpdateWorkflowStatusAsync(workflowId, "Active", null, cancellationToken);
+        workflow.Paused = false;
 
         // Recalculate estimated dates based on the pause duration
         var newDueDates = await RecalculateDueDatesOnResumeAsync(workflow, resumedDate, cancellationToken);
@@ -688,7 +689,7 @@ public abstract class WorkflowApiControllerBase<TKey> : ControllerBase
         }
 
         // Insert plugin scenario using WorkflowHelper.PlugInSubWorkflowAsync
-        await WorkflowHelper.PlugInSubWorkflowAsync(activityId, scenario.Title);
+        await WorkflowHelper.PlugInSubWorkflowAsync(activityId, scenario.Code);
 
         // Get updated workflow to return inserted activities
         var updatedActivities = await WorkflowHelper.LoadWorkflowActivities(workflowId, false, cancellationToken);
