@@ -9,7 +9,7 @@ using Talrenia.Workflow.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("Workflow")
-    ?? "Server=localhost;Database=workflow;User=workflow;Password=workflow";
+    ?? "Server=localhost;Database=dbo;User=workflow;Password=workflow";
 
 builder.Services.AddDbContext<WorkflowDbContext<int>>(options =>
     options.UseMySql(connectionString, new MariaDbServerVersion(new Version(10, 11))));
@@ -23,7 +23,11 @@ builder.Services.AddControllers();
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())
 {
-    scope.ServiceProvider.GetRequiredService<WorkflowDbContext<int>>().Database.EnsureCreated();
+    var db = scope.ServiceProvider.GetRequiredService<WorkflowDbContext<int>>();
+    db.Database.EnsureCreated();
+    foreach (var statement in File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "TemplateTables.sql")).Split(';', StringSplitOptions.TrimEntries))
+        if (statement.Length > 0)
+            db.Database.ExecuteSqlRaw(statement);
 }
 app.MapControllers();
 app.Run();

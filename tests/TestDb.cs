@@ -10,7 +10,7 @@ public static class TestDb
 {
     public static string ConnectionString =>
         Environment.GetEnvironmentVariable("ConnectionStrings__Workflow")
-        ?? "Server=localhost;Port=3306;Database=workflow;User=workflow;Password=workflow";
+        ?? "Server=localhost;Port=3306;Database=dbo;User=workflow;Password=workflow";
 
     private static readonly Lazy<bool> Created = new(() =>
     {
