@@ -70,4 +70,29 @@ public class ActionTests
         Assert.NotNull(activities.Single(a => a.IDWorkflowActivity == confirmActivity.IDWorkflowActivity).CompletedDate);
         Assert.Null(activities.Single(a => a.IDWorkflowActivity == sendActivity.IDWorkflowActivity).CompletedDate);
     }
+
+    [Fact]
+    public async Task Completing_an_activity_runs_its_complete_activity_action()
+    {
+        using var factory = new WebApplicationFactory<Program>();
+        using var scope = factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<IWorkflowDbContext<int>>();
+        var helper = scope.ServiceProvider.GetRequiredService<IWorkflowHelper<int>>();
+        var suffix = Guid.NewGuid().ToString("N")[..8];
+        var templateId = await Seed.TemplateAsync(db, "Send " + suffix, "Confirm " + suffix);
+        var sendStep = db.WorkflowTemplateActivity.Where(a => a.WorkflowTemplateID == templateId).OrderBy(a => a.Sequence).First();
+        var action = db.WorkflowTemplateActivityAction.New();
+        action.WorkflowTemplateActivityID = sendStep.IDWorkflowTemplateActivity;
+        action.Sequence = 1;
+        action.TypeFullName = typeof(CompleteActivityAction<>).FullName;
+        action.OptionsJson = "{\"ActivityTitle\":\"Confirm " + suffix + "\"}";
+        db.WorkflowTemplateActivityAction.Add(action);
+        await db.SaveChangesAsync();
+        var workflowId = await ((WorkflowHelper<int>)helper).CreateWorkflow("Customer", 12, templateId, "tester");
+
+        await helper.CompleteActivity(workflowId, sendStep.WorkflowActivityTemplateID!.Value);
+
+        using var check = TestDb.NewContext();
+        Assert.All(check.WorkflowActivity.Where(a => a.WorkflowID == workflowId).ToList(), a => Assert.NotNull(a.CompletedDate));
+    }
 }
