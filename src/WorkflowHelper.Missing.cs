@@ -26,11 +26,16 @@ namespace Talrenia.Workflow
 
         /// <summary>
         /// The workflow a record's activities of the given templates belong to, and those
-        /// activities' IDs.
+        /// activities' IDs; a null or empty template list stands for all of the record's activities.
         /// </summary>
         private async Task<(int? parent, List<int> workflowActivityIDs)> GetWorkflowParentActivityPairs(int RecordID, string TableName, List<int>? ActivityTemplateIDs)
         {
-            var activities = await FindWorkflowConfigAsync(RecordID, TableName, ActivityTemplateIDs ?? new List<int>());
+            if (ActivityTemplateIDs is not { Count: > 0 })
+                ActivityTemplateIDs = await db.WorkflowActivity
+                    .Join(db.Workflow, a => a.WorkflowID, w => w.IDWorkflow, (a, w) => new { a, w })
+                    .Where(x => x.w.RecordID.Equals(RecordID) && x.w.TableName == TableName)
+                    .Select(x => x.a.WorkflowActivityTemplateID).Distinct().ToListAsync();
+            var activities = await FindWorkflowConfigAsync(RecordID, TableName, ActivityTemplateIDs);
             return (activities.Select(a => (int?)a.WorkflowID).FirstOrDefault(), activities.Select(a => a.IDWorkflowActivity).ToList());
         }
 

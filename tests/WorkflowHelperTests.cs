@@ -62,6 +62,18 @@ public class WorkflowHelperTests : IDisposable
     }
 
     [Fact]
+    public async Task Get_activities_of_a_record_all_or_by_template()
+    {
+        var templateId = await Seed.TemplateAsync(db, "Call", "Visit");
+        var workflowId = await helper.CreateWorkflow("Customer", 13, templateId, "tester");
+        var stored = Stored(workflowId);
+
+        Assert.Equal(2, (await helper.GetActivities(13, "Customer", null)).Count(a => a.WorkflowID == workflowId));
+        var visit = await helper.GetActivities(13, "Customer", new List<int> { stored[1].WorkflowActivityTemplateID });
+        Assert.Equal(stored[1].IDWorkflowActivity, Assert.Single(visit).IDWorkflowActivity);
+    }
+
+    [Fact]
     public async Task Uncomplete_clears_the_completed_date()
     {
         var templateId = await Seed.TemplateAsync(db, "Call", "Visit");
