@@ -2,8 +2,8 @@
  * Recomputes the estimated dates of a workflow's unfinished activities in one of two ways, chosen
  * by EstimationMode. In SequentialOnCompletion mode it finds the last completed activity and hands
  * it, with its completion date, to RecalculateNextActivitySequentialAsync. In any other mode it
- * loads the workflow's activities with their template rows, keeps only the unfinished ones, and
- * estimates each in TotalSequence order. Each estimate starts from the BaseDate returned for the
+ * loads the workflow's activities with their template rows, keeps only the unfinished ones after
+ * the given sequence, and estimates each in TotalSequence order. Each estimate starts from the BaseDate returned for the
  * activity before it, and the results are then saved.
  */
 using Microsoft.EntityFrameworkCore;
@@ -130,10 +130,13 @@ namespace Talrenia.Workflow
                     // An empty join result skips the loop and the save entirely.
                     if (remainingActivities.Count > 0)
                     {
-                        // Completed activities are dropped in memory, after the full list has
-                        // loaded, so only open activities receive new estimates.
+                        // Completed activities, and those before the given sequence (or at it unless
+                        // includeStartingActivity), are dropped in memory after the full list has
+                        // loaded, so only the open activities that follow receive new estimates.
                         remainingActivities = remainingActivities
-                            .Where(a => a.WorkflowActivity.CompletedDate == null).ToList();
+                            .Where(a => a.WorkflowActivity.CompletedDate == null
+                                && (a.WorkflowActivity.TotalSequence > afterTotalSequenceNumber
+                                    || (includeStartingActivity && a.WorkflowActivity.TotalSequence == afterTotalSequenceNumber))).ToList();
                         // The first open activity is estimated from the caller's starting date.
                         var baseDate = startingDateTimeForCalculation.Value;
                         // Order matters because each estimate feeds the next; this TotalSequence

@@ -54,11 +54,11 @@ namespace Talrenia.Workflow
             workflowHelperInMemory.ParentCompletionRule = this.ParentCompletionRule;
             var workflowActivityViewModels = await LoadWorkflowActivities(workflow.Workflow.IDWorkflow, true);
             workflowHelperInMemory.SetDataTree(workflowActivityViewModels.ToArray());
-            // First throws InvalidOperationException when no loaded activity matches the template
-            // and optional activity ID.
+            // The loaded view model of the open activity the query found; First throws
+            // InvalidOperationException when it is not among the loaded activities.
             var ActivityToComplete = workflowActivityViewModels
                 .Where(a => a.WorkflowActivityTemplateID == IDWorkflowActivityTemplate
-                    && (IDWorkflowActivity != null ? a.IDWorkflowActivity == IDWorkflowActivity : true)
+                    && a.IDWorkflowActivity == workflow.WorkflowActivity.IDWorkflowActivity
                 )
                 .First();
             // A null setDate or DateTime.MinValue is replaced by the local current time, so a

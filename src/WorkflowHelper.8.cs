@@ -39,7 +39,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 		// A transaction is begun only when the context has none. When the caller already has one,
 		// this stays null, so the caller's transaction decides commit or rollback and the Commit
 		// and Rollback calls below do nothing.
-		var transaction = db.Database.CurrentTransaction == null
+		using var transaction = db.Database.CurrentTransaction == null
 			? db.Database.BeginTransaction()
 			: null;
 
@@ -137,8 +137,8 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 						)
 						.Join(
 							db.Workflow,
-							h => h.WorkflowTemplateActivity.WorkflowTemplateID,
-							w => workflow.WorkflowTemplateID,
+							h => workflow.IDWorkflow,
+							w => w.IDWorkflow,
 							(h, w) =>
 							new
 							{

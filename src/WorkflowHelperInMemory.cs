@@ -215,16 +215,16 @@ namespace Talrenia.Workflow
 
         /// <summary>
         /// Find the next activity a user should work on. Order:
-        ///   1) the first plugin activity;
+        ///   1) the first open plugin activity;
         ///   2) the first valid candidate per <see cref="CurrentActivityRule"/> ordering;
         ///   3) fallback: the highest-ID activity in the list.
         /// </summary>
         public virtual IWorkflowActivity<TKey> GetCurrentActivity<T>(ICollection<T> data)
             where T : WorkflowActivityViewModel<TKey>
         {
-            // An activity with a plugin template always wins, even over blocked, skipped or
-            // completed activities, because no filter is applied before this check.
-            IWorkflowActivity<TKey>? currentActivity = data.Where(x => x.PluginWorkflowTemplate != null).FirstOrDefault();
+            // An open activity with a plugin template wins, even over blocked activities, because
+            // no other filter is applied before this check.
+            IWorkflowActivity<TKey>? currentActivity = data.Where(x => x.PluginWorkflowTemplate != null && x.CompletedDate == null && x.SkippedDate == null).FirstOrDefault();
 
             if (currentActivity != null)
                 return currentActivity;

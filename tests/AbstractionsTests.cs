@@ -66,6 +66,17 @@ public class AbstractionsTests
         var result = await calc.CalculateEstimatedDateAsync(new DateTime(2024, 1, 5, 15, 0, 0), null!, null, new WorkflowTemplateActivity { HoursFrom = 5 },
             activity, WorkflowEstimationMode.AllActivitiesUpfront, new StandardBusinessHoursCalculator());
         Assert.Equal(new DateTime(2024, 1, 8, 11, 0, 0), result.EstimatedDate);
+
+        // With no starting date the starting activity's completion anchors the chain, each estimate the base of the next.
+        var start = Act(5, total: 0, completed: new DateTime(2024, 2, 1));
+        var second = Act(6, total: 1);
+        var third = Act(7, total: 2);
+        second.HoursFrom = 2;
+        third.HoursFrom = 3;
+        var recalculated = await calc.RecalculateEstimatedDatesAsync(new List<IWorkflowActivity<int>> { start, second, third }, start, null, false,
+            WorkflowEstimationMode.AllActivitiesUpfront);
+        Assert.Equal(new[] { 6, 7 }, recalculated.Select(a => a.IDWorkflowActivity));
+        Assert.Equal(new DateTime(2024, 2, 1, 5, 0, 0), third.EstimatedDate);
     }
 
     [Fact]
@@ -94,6 +105,21 @@ public class AbstractionsTests
         Assert.True(tree.HasOpenPluginActivity(all));
         next.CompletedDate = DateTime.Today;
         Assert.False(tree.HasOpenPluginActivity(all));
+    }
+
+    [Fact]
+    public void Completing_a_step_backfills_an_earlier_sibling_from_the_next_completed_sibling()
+    {
+        var done = new DateTime(2024, 3, 1);
+        var open = Act(21, parent: 20, seq: 1);
+        open.BackfillDates = true;
+        var model = Act(22, parent: 20, seq: 3, completed: done);
+        // A later completion under another parent, between the two in sequence.
+        var data = new[] { Act(20, seq: 1), Act(30, seq: 2), open, Act(31, parent: 30, seq: 2, completed: done.AddDays(8)), model };
+
+        new WorkflowActivityTree<int>().ActivitySetComplete(data, model);
+
+        Assert.Equal(done, open.CompletedDate);
     }
 
     [Fact]

@@ -185,5 +185,10 @@ public class EndpointTests : IDisposable
         var stored = Stored(workflowId).Activities;
         Assert.Equal(4, stored.Count);
         Assert.Equal(2, stored.Count(a => a.PluginWorkflowTemplateID == pluginId));
+
+        // Once the first plug-in step is done, the open one becomes current.
+        var plugged = stored.Where(a => a.PluginWorkflowTemplateID == pluginId).ToList();
+        await Json(await client.PostAsJsonAsync(Api + workflowId + "/activities/" + plugged[0].IDWorkflowActivity + "/complete", new { }));
+        Assert.Equal(plugged[1].IDWorkflowActivity, Stored(workflowId).Workflow.CurrentWorkflowActivityID);
     }
 }

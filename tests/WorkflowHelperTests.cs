@@ -37,10 +37,17 @@ public class WorkflowHelperTests : IDisposable
     public async Task Create_load_and_complete()
     {
         var templateId = await Seed.TemplateAsync(db, "Call", "Visit");
+        // A third step repeats the first step's activity.
+        var repeat = db.WorkflowTemplateActivity.New();
+        repeat.WorkflowTemplateID = templateId;
+        repeat.WorkflowActivityTemplateID = db.WorkflowTemplateActivity.Single(a => a.WorkflowTemplateID == templateId && a.Sequence == 1).WorkflowActivityTemplateID;
+        repeat.Sequence = 3;
+        db.WorkflowTemplateActivity.Add(repeat);
+        await db.SaveChangesAsync();
 
         var workflowId = await helper.CreateWorkflow("Customer", 5, templateId, "tester");
         var activities = await helper.LoadWorkflowActivities(workflowId, true);
-        Assert.Equal(new[] { "Call", "Visit" }, activities.Select(a => a.ActivityTitle));
+        Assert.Equal(new[] { "Call", "Visit", "Call" }, activities.Select(a => a.ActivityTitle));
         Assert.NotNull(activities[0].StartedDate);
 
         await helper.CompleteActivity(workflowId, activities[0].WorkflowActivityTemplateID);
@@ -48,16 +55,26 @@ public class WorkflowHelperTests : IDisposable
         var stored = Stored(workflowId);
         Assert.NotNull(stored[0].CompletedDate);
         Assert.Null(stored[1].CompletedDate);
+        Assert.Null(stored[2].CompletedDate);
+
+        // Completing the same activity again completes its open repeat, not the finished step.
+        await helper.CompleteActivity(workflowId, activities[0].WorkflowActivityTemplateID);
+        Assert.Equal(stored[0].CompletedDate, Stored(workflowId)[0].CompletedDate);
+        Assert.NotNull(Stored(workflowId)[2].CompletedDate);
     }
 
     [Fact]
-    public async Task Create_by_template_code_and_an_unknown_code_creates_nothing()
+    public async Task Create_by_template_code_with_a_prepended_scenario_and_an_unknown_code_creates_nothing()
     {
         var templateId = await Seed.TemplateAsync(db, "Call", "Visit");
         var code = db.WorkflowTemplate.Single(a => a.IDWorkflowTemplate == templateId).Code;
 
-        var workflowId = await helper.CreateWorkflow("Customer", 6, code, "tester");
-        Assert.Equal(2, Stored(workflowId!.Value).Count);
+        var scenarioId = await Seed.TemplateAsync(db, true, "Check");
+
+        var workflowId = await helper.CreateWorkflow("Customer", 6, code, "tester", new List<int> { scenarioId });
+        // The prepended scenario's step comes first.
+        var activities = await helper.LoadWorkflowActivities(workflowId!.Value, true);
+        Assert.Equal(new[] { "Check", "Call", "Visit" }, activities.OrderBy(a => a.TotalSequence).Select(a => a.ActivityTitle));
         Assert.Null(await helper.CreateWorkflow("Customer", 6, "NO-SUCH-CODE", "tester"));
     }
 
@@ -147,10 +164,11 @@ public class WorkflowHelperTests : IDisposable
         await db.SaveChangesAsync();
         var workflowId = await helper.CreateWorkflow("Customer", 10, templateId, "tester");
         var start = new DateTime(2026, 5, 4, 9, 0, 0);
+        var first = Stored(workflowId)[0];
 
-        await helper.RecalculateRemainingEstimatedDatesAsync(Stored(workflowId)[0].IDWorkflowActivity, start);
+        await helper.RecalculateRemainingEstimatedDatesAsync(first.IDWorkflowActivity, start);
 
-        // Each open activity is estimated from the starting date, since the base date stays put.
-        Assert.Equal(new DateTime?[] { start.AddHours(24), start.AddHours(24) }, Stored(workflowId).Select(a => a.EstimatedDate));
+        // Only the activities after the starting one are estimated, from the starting date.
+        Assert.Equal(new DateTime?[] { first.EstimatedDate, start.AddHours(24) }, Stored(workflowId).Select(a => a.EstimatedDate));
     }
 }

@@ -81,8 +81,7 @@ public class EstimationCalculator<TKey> : IEstimationCalculator<TKey>
             estimatedDate = effectiveBaseDate.AddHours(hours);
         }
 
-        // BaseDate reports the date actually used, so callers can chain from it rather than from
-        // the estimate.
+        // BaseDate reports the date actually used, the driving date where one applied.
         return new EstimatedDateResult
         {
             BaseDate = effectiveBaseDate,
@@ -118,13 +117,14 @@ public class EstimationCalculator<TKey> : IEstimationCalculator<TKey>
     {
         var modifiedActivities = new List<IWorkflowActivity<TKey>>();
 
+        startingDate ??= startingActivity.CompletedDate;
         if (startingDate == null) return modifiedActivities;
 
         // Activities without a TotalSequence sort as 0, ahead of sequence 1.
         var orderedActivities = activities.OrderBy(a => a.TotalSequence.GetValueOrDefault()).ToList();
         var startIndex = orderedActivities.FindIndex(a => a.IDWorkflowActivity == startingActivity.IDWorkflowActivity);
-        // A starting activity not in the list, or a null starting date, yields an empty result and
-        // touches nothing.
+        // A starting activity not in the list, or no starting date and no completion date to fall
+        // back on, yields an empty result and touches nothing.
         if (startIndex < 0) return modifiedActivities;
 
         // When the starting activity is excluded, estimation begins with the one after it.
@@ -155,8 +155,8 @@ public class EstimationCalculator<TKey> : IEstimationCalculator<TKey>
                 previousDate, null, null, null, activity, mode, businessHoursCalculator, cancellationToken);
 
             activity.EstimatedDate = result.EstimatedDate;
-            // Use BaseDate for subsequent calculations.
-            previousDate = result.BaseDate;
+            // Each estimate is the base of the next, so the chain adds up.
+            previousDate = result.EstimatedDate ?? result.BaseDate;
 
             modifiedActivities.Add(activity);
         }

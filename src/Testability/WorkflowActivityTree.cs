@@ -63,10 +63,10 @@ public class WorkflowActivityTree<TKey> : IWorkflowActivityTree<TKey> where TKey
                     if (ShouldBackfillSibling(model, item))
                     {
                         // A skipped predecessor takes the completion date of the first completed
-                        // activity after it in sequence. The model's date is used only when there
+                        // sibling after it in sequence. The model's date is used only when there
                         // is none, so backfilled dates never run ahead of later recorded ones.
                         var fallback = data
-                        .Where(a => a.CompletedDate != null && a.Sequence > item.Sequence)
+                        .Where(a => a.CompletedDate != null && a.Sequence > item.Sequence && a.ParentWorkflowActivityID == item.ParentWorkflowActivityID)
                         .OrderBy(a => a.Sequence)
                         .FirstOrDefault();
 
@@ -190,11 +190,10 @@ public class WorkflowActivityTree<TKey> : IWorkflowActivityTree<TKey> where TKey
             var children = _tree[model.IDWorkflowActivity];
             for (int i = 0; i < children.Count; i++)
             {
-                // Date is taken from the last child examined. When every child is complete it is
-                // the date of the last child in stored list order, not the latest date. An
-                // activity with no entry in the tree reports ChildrenComplete true with a null
-                // Date.
-                completedDate = children[i].CompletedDate;
+                // When every child is complete, Date is the latest of their dates. An activity
+                // with no entry in the tree reports ChildrenComplete true with a null Date.
+                if (completedDate == null || children[i].CompletedDate == null || children[i].CompletedDate > completedDate)
+                    completedDate = children[i].CompletedDate;
                 if (children[i].CompletedDate == null)
                 {
                     allComplete = false;
