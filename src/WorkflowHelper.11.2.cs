@@ -36,7 +36,7 @@ namespace Talrenia.Workflow
                             if (activity.Sequence < WorkflowActivity.Sequence && activity.CompletedDate == null && activity.SkippedDate == null)
                             {
                                 activity.CompletedDate = DateTime.Now;
-                                if (listWorkflowActivities[i + 1] != null)
+                                if (i + 1 < listWorkflowActivities.Count)
                                 {
                                     listWorkflowActivities[i + 1].StartedDate = DateTime.Now;
                                 }

@@ -30,14 +30,14 @@ namespace Talrenia.Workflow
                 return;
             foreach (var activity in saveActivitiesResult.StartedActivities)
             {
-                // Each activity has its own try, so a failing call, including one cancelled
-                // through the token, is logged and the loop moves on to the next activity.
+                // Each activity has its own try, so a failing call is logged and the loop moves on
+                // to the next activity; a cancellation through the token reaches the caller.
                 try
                 {
                     var workflowActivityDto = new WorkflowActivityDto<TKey>(activity);
                     await externalSystemIntegration.OnActivityStartedAsync(workflowActivityDto, cancellationToken);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     // When Logger is null, the null-conditional call drops the error without any
                     // record.
@@ -53,7 +53,7 @@ namespace Talrenia.Workflow
                     var workflowActivityDto = new WorkflowActivityDto<TKey>(activity);
                     await externalSystemIntegration.OnActivityCompletedAsync(workflowActivityDto, cancellationToken);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     Logger?.LogError(ex, "Error notifying external system about activity completed. ActivityID={ActivityID}", ((IWorkflowActivity)activity).IDWorkflowActivity);
                 }

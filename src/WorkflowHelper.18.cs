@@ -73,6 +73,10 @@ namespace Talrenia.Workflow
 				// A bare throw keeps the original stack trace.
 				throw;
 			}
+			finally
+			{
+				trans?.Dispose();
+			}
 
         }
         #endregion

@@ -135,6 +135,7 @@ namespace Talrenia.Workflow
                 .Include(a => a.WorkflowActivity)
                 .FirstOrDefaultAsync(cancellationToken);
             var grdWorkflowActivity = new List<WorkflowActivityViewModel<TKey>>();
+            if (Workflow == null) return grdWorkflowActivity;
 
             IQueryable<WorkflowHelper<TKey>.WorkflowData> workflowActivityQuery = from a in db.WorkflowActivity
                                                                                   where a.WorkflowID == WorkflowID

@@ -45,10 +45,9 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey> where TKey : s
     /// <returns></returns>
     public async Task UpdateAllOpenActivityEstimatedCompletionDates(CancellationToken cancellationToken = default)
     {
-        // Lists each workflow ID that has at least one activity with a null TotalSequence, ordered
-        // by ID.
+        // Lists each workflow ID that has at least one uncompleted activity, ordered by ID.
         var activityIDList = await db.Workflow
-            .Where(w => db.WorkflowActivity.Where(b => b.WorkflowID == w.IDWorkflow && b.TotalSequence == null).Any())
+            .Where(w => db.WorkflowActivity.Where(b => b.WorkflowID == w.IDWorkflow && b.CompletedDate == null).Any())
             .Select(w => w.IDWorkflow)
             .Distinct()
             .OrderBy(a => a)

@@ -2,8 +2,8 @@
  * Runs two background passes over workflows. StartActivities loads untracked workflows with no
  * current activity ID, ordered by ID, and starts each through StartWorkflow. FinishActivities
  * collects the distinct IDs of workflows that have an activity with a null TotalSequence, in
- * ascending order, and passes each to ContinueWorkflow. Both run up to ten items at once and save
- * after each item.
+ * ascending order, and passes each to ContinueWorkflow. Both run up to ten items at once, each in
+ * its own scope, and save after each item.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -27,11 +27,13 @@ namespace Talrenia.Workflow
                 if (workflow.CurrentWorkflow?.WorkflowActivity.Count == 0)
                     throw new NoActivityStepsInTheWorkflowException();
 
-                // When an item throws, Parallel.ForEachAsync stops starting new items and rethrows
-                // the exception to the caller.
-                await StartWorkflow(workflow, cancellationToken);
+                // Each item uses its own scope, because an EF Core DbContext does not support
+                // concurrent use. When an item throws, Parallel.ForEachAsync stops starting new
+                // items and rethrows the exception to the caller.
+                using var workflower = scopeFactory.Create();
+                await workflower.helper.StartWorkflow(workflow, cancellationToken);
 
-                await db.SaveChangesAsync(cancellationToken);
+                await workflower.helper.db.SaveChangesAsync(cancellationToken);
             });
         }
 
@@ -51,10 +53,10 @@ namespace Talrenia.Workflow
             // Cap concurrency at reasonable value, let each request execute sync logic concurrently.
             await Parallel.ForEachAsync(pendingWorkflowsToContinue, new ParallelOptions { MaxDegreeOfParallelism = 10, CancellationToken = cancellationToken }, async (IDWorkflow, cancellationToken) =>
             {
+                using var workflower = scopeFactory.Create();
+                await workflower.helper.ContinueWorkflow(IDWorkflow, cancellationToken);
 
-                await ContinueWorkflow(IDWorkflow, cancellationToken);
-
-                await db.SaveChangesAsync(cancellationToken);
+                await workflower.helper.db.SaveChangesAsync(cancellationToken);
             });
         }
     }

@@ -29,9 +29,9 @@ public class WorkflowHelper2<TKey>
             var data = tree[model.IDWorkflowActivity];
             for (var i = 0; i < data.Count; i++)
             {
-                // The date comes from the last child checked, so when all children are complete it
-                // is the date of the last child in list order, not the latest date.
-                date = data[i].CompletedDate;
+                // When all children are complete the date is the latest of their dates.
+                if (date == null || data[i].CompletedDate == null || data[i].CompletedDate > date)
+                    date = data[i].CompletedDate;
                 if (!data[i].CompletedDate.HasValue)
                 {
                     childrenComplete = false;
@@ -67,11 +67,11 @@ public class WorkflowHelper2<TKey>
             if (d.IDWorkflowActivity != model.IDWorkflowActivity && d.ParentWorkflowActivityID == model.ParentWorkflowActivityID)
             {
                 // An earlier sibling that is still open takes the completion date of the nearest
-                // later completed step, and otherwise this step's date. It is then completed in
+                // later completed sibling, and otherwise this step's date. It is then completed in
                 // turn, which cascades its own rules.
                 if (d.Sequence < model.Sequence && d.BackfillDates && d.CompletedDate == null && model.CompletedDate != null)
                 {
-                    var future = data.Where(a => a.CompletedDate != null && a.Sequence > d.Sequence).OrderBy(a => a.Sequence).Select(a => a.CompletedDate).FirstOrDefault();
+                    var future = data.Where(a => a.CompletedDate != null && a.Sequence > d.Sequence && a.ParentWorkflowActivityID == d.ParentWorkflowActivityID).OrderBy(a => a.Sequence).Select(a => a.CompletedDate).FirstOrDefault();
                     d.CompletedDate = future != null ? future : model.CompletedDate;
                     ActivitySetComplete(data, d);
                 }
@@ -142,9 +142,7 @@ public class WorkflowHelper2<TKey>
 
         foreach (var key in newTree.Keys)
         {
-            // The comparer casts the decimal difference to int, so two sequences less than 1 apart
-            // (e.g. 2.5 and 2.0 give 0) count as equal and keep no set order between them.
-            newTree[key].Sort((a, b) => (int)(a.Sequence - b.Sequence));
+            newTree[key].Sort((a, b) => a.Sequence.CompareTo(b.Sequence));
         }
 
         return newTree;
@@ -266,10 +264,10 @@ public class WorkflowHelper2<TKey>
         }
 
         // Closing activity? Mark the existing activities after the new ones for removal
-        if (closingActivity)
+        if (closingActivity && tree.ContainsKey(pid ?? 0))
         {
             // Existing siblings placed after the new steps are returned for removal, not removed
-            // from tree. This assumes an entry exists for the parent id.
+            // from tree. Without siblings there is nothing to remove.
             foreach (var m in tree[pid ?? 0])
             {
                 if (m.Sequence > max)

@@ -65,8 +65,9 @@ public abstract class ActivityActionBase<TKey, TOptions> :  ActivityActionBase<T
         }
         set
         {
-            // Null clears the options to the type's default.
-            if (value == null)
+            // Null, or the empty string the getter returns for no options, clears the options to
+            // the type's default.
+            if (string.IsNullOrEmpty(value))
             {
                 Options = default;
             }
@@ -76,8 +77,6 @@ public abstract class ActivityActionBase<TKey, TOptions> :  ActivityActionBase<T
                 // write is silent.
                 try
                 {
-                    // An empty string is not null and makes the deserializer throw, so it also
-                    // leaves Options as it was.
                     Options = JsonSerializer.Deserialize<TOptions>(value);
                 }
                 catch

@@ -471,7 +471,7 @@ public abstract class WorkflowApiControllerBase<TKey> : ControllerBase
             .FirstOrDefault();
 
         // Fire activity completed event
-        var activityDto = new WorkflowActivityDto<TKey>(activity);
+        var activityDto = new WorkflowActivityDto<TKey>(updatedActivities.FirstOrDefault(a => a.IDWorkflowActivity == activityId) ?? activity);
         await EventHandler.OnActivityCompletedAsync(activityDto, cancellationToken);
 
         // Fire workflow completed event if applicable
