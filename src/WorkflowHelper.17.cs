@@ -3,8 +3,8 @@
  * by EstimationMode. In SequentialOnCompletion mode it finds the last completed activity and hands
  * it, with its completion date, to RecalculateNextActivitySequentialAsync. In any other mode it
  * loads the workflow's activities with their template rows, keeps only the unfinished ones after
- * the given sequence, and estimates each in TotalSequence order. Each estimate starts from the BaseDate returned for the
- * activity before it, and the results are then saved.
+ * the given sequence, and estimates each in TotalSequence order. Each estimate starts from the
+ * BaseDate returned for the activity before it, and the results are then saved.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
