@@ -1,4 +1,4 @@
-// Members of WorkflowHelper<TKey> from WorkflowHelper.22.cs that are written against another
+// Members of WorkflowHelper<TKey> from WorkflowHelper.cs that are written against another
 // version of the data model (DBWorkflow, string WorkflowID, ScenarioDefinitions, WorkflowActivityRepository,
 // WorkflowActionHelper). Moved here unchanged and left out of the build; see README.
 using System;

@@ -4,7 +4,7 @@ using Talrenia.Workflow.ViewModels;
 namespace Talrenia.Workflow
 {
     /// <summary>
-    /// Members that the other WorkflowHelper files call and that no file holds.
+    /// Record lookups and overridable rules that the other WorkflowHelper files share.
     /// </summary>
     public partial class WorkflowHelper<TKey> where TKey : struct, IEquatable<TKey>
     {
