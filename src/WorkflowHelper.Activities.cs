@@ -45,10 +45,8 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
          EstimatedDate = baseDate.AddHours((double)workflowTemplateActivity.HoursFrom)
       };
 
-      // Both values are passed as structured log arguments; the doubled braces keep them as
-      // placeholders inside the interpolated string.
       Logger?.LogInformation(
-         $"[DEBUG] BASE CalculateEstimatedDate: Returning EstimatedDate={{EstimatedDate}} (baseDate + {{HoursFrom}} hours)",
+         "[DEBUG] BASE CalculateEstimatedDate: Returning EstimatedDate={EstimatedDate} (baseDate + {HoursFrom} hours)",
          result.EstimatedDate, workflowTemplateActivity.HoursFrom);
 
       return Task.FromResult(result);
@@ -131,12 +129,12 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
                         .Any();
 
       //check if any of the activities are not complete
-      var AnyIncompleteActivity =
+      var AllActivitiesComplete =
          !Activities.Where(activity =>
                        !activity.CompletedDate.HasValue)
                     .Any();
 
-      if (AnyClosingActivityComplete || AnyIncompleteActivity)
+      if (AnyClosingActivityComplete || AllActivitiesComplete)
       {
          AreActivitiesComplete = true;
       }
@@ -155,24 +153,22 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       var activityTemplates = await db.WorkflowActivityTemplate.Where(a => ids.Contains(a.IDWorkflowActivityTemplate)).ToListAsync();
 
 
-      // Both join keys are lifted to int? so that the activity and template IDs compare as the
-      // same type.
       var AnyClosingActivityComplete =
              Activities.Join(activityTemplates,
                              activity =>
-                                (int?)activity
+                                activity
                                    .WorkflowActivityTemplateID,
-                             template => new int?(template.IDWorkflowActivityTemplate),
+                             template => template.IDWorkflowActivityTemplate,
                              (activity, template) => new {activity, template})
                        .Where(a =>
                                  a.template.ClosingActivity &&
                                  a.activity.CompletedDate.HasValue)
                        .Select(a => a.activity).Any();
 
-      var AnyIncompleteActivity =
+      var AllActivitiesComplete =
          !Activities.Where(activity => !activity.CompletedDate.HasValue).Any();
 
-      if (AnyClosingActivityComplete || AnyIncompleteActivity)
+      if (AnyClosingActivityComplete || AllActivitiesComplete)
       {
          AreActivitiesComplete = true;
       }
@@ -185,14 +181,14 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       // The first "Current" activity of this workflow is taken; the method expects one to exist.
       // Its status and date are read in memory from the loaded collection, not from the database.
       var activity = Workflow.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow && a.ActivityStatus == "Current").FirstOrDefault();
-      foreach (var a2 in Workflow.WorkflowActivity)
+      foreach (var child in Workflow.WorkflowActivity)
       {
          // Only direct children, linked through ParentWorkflowActivityID, are completed.
          // Grandchildren stay as they were.
-         if (a2.ParentWorkflowActivityID == activity.IDWorkflowActivity)
+         if (child.ParentWorkflowActivityID == activity.IDWorkflowActivity)
          {
-            a2.ActivityStatus = "Complete";
-            a2.CompletedDate = DateTime.Now;
+            child.ActivityStatus = "Complete";
+            child.CompletedDate = DateTime.Now;
          }
       }
       activity.ActivityStatus = "Complete";
@@ -390,7 +386,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
       Logger?.LogInformation("{Method}: Resuming workflow {WorkflowID}. Pause duration: {PauseHours:F2} hours",
          nameof(ResumeWorkflowAsync), workflow.IDWorkflow, pauseHours);
 
-      var activities = await this.LoadWorkflowActivities(workflow.IDWorkflow, true, cancellationToken);
+      var activities = await LoadWorkflowActivities(workflow.IDWorkflow, true, cancellationToken);
 
       // Call estimation calculator to shift dates by pause duration
       var calculator = serviceProvider.GetRequiredService<Testability.IEstimationCalculator<TKey>>();

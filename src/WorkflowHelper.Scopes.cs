@@ -10,62 +10,39 @@ namespace Talrenia.Workflow;
 public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 	where TKey : struct, IEquatable<TKey>
 {
-	private sealed partial class PluginTemplateScope
+	private sealed class PluginTemplateScope
 	{
 		public IWorkflowTemplate pluginWorkflowTemplate;
 		/// <summary>
 		/// Sets the ID on the entry's value object itself, so the view model held by the dictionary
 		/// sees the change.
 		/// </summary>
-		internal void AssignPluginTemplate(System.Collections.Generic.KeyValuePair<int,
-WorkflowActivityViewModel<TKey>> pluggedInActivity)
+		internal void AssignPluginTemplate(KeyValuePair<int, WorkflowActivityViewModel<TKey>> pluggedInActivity)
 		{
-			pluggedInActivity.Value.PluginWorkflowTemplateID =
-new int?(pluginWorkflowTemplate.IDWorkflowTemplate);
+			pluggedInActivity.Value.PluginWorkflowTemplateID = pluginWorkflowTemplate.IDWorkflowTemplate;
 		}
 	}
 	private sealed class RecalculationScope
 	{
 		public int recalculationStartWorkflowActivityID;
-		public RecalculationScope()
-		{
-		}
 	}
 	private sealed class PendingActivityScope
 	{
 		public int workflowID;
 		public int? afterTotalSequenceNumber;
 		public bool includeStartingActivity;
-		public PendingActivityScope()
-		{
-		}
 		/// <summary>
 		/// Passes only open activities whose TotalSequence exceeds afterTotalSequenceNumber, or
 		/// equals it when includeStartingActivity is set; with afterTotalSequenceNumber 5, sequence
 		/// 5 passes only with the flag, and 6 passes either way.
 		/// </summary>
-		internal bool IsPendingAfterSequence((IWorkflowTemplateActivity WorkflowTemplateActivity, IWorkflowActivity<TKey> WorkflowActivity,
-IWorkflowActivityTemplate WorkflowActivityTemplate) x)
+		internal bool IsPendingAfterSequence((IWorkflowTemplateActivity WorkflowTemplateActivity, IWorkflowActivity<TKey> WorkflowActivity, IWorkflowActivityTemplate WorkflowActivityTemplate) x)
 		{
-			int?result;
-			int?a;
-			bool b;
-			if (!includeStartingActivity)
-			{
-				result = x.WorkflowActivity.TotalSequence;
-				a = afterTotalSequenceNumber;
-				// The HasValue checks make a null on either side fail instead of counting as zero.
-				b = result.GetValueOrDefault() > a.GetValueOrDefault() &
-(result.HasValue & a.HasValue);
-			}
-			else
-			{
-				a = x.WorkflowActivity.TotalSequence;
-				result = afterTotalSequenceNumber;
-				b = a.GetValueOrDefault() >= result.GetValueOrDefault() &
-(a.HasValue & result.HasValue);
-			}
-			if (b)
+			// A null on either side fails the comparison instead of counting as zero.
+			bool isAfter = includeStartingActivity
+				? x.WorkflowActivity.TotalSequence >= afterTotalSequenceNumber
+				: x.WorkflowActivity.TotalSequence > afterTotalSequenceNumber;
+			if (isAfter)
 			{
 				return !x.WorkflowActivity.CompletedDate.HasValue;
 			}
@@ -77,8 +54,5 @@ IWorkflowActivityTemplate WorkflowActivityTemplate) x)
 		public int completedActivityID;
 		public IWorkflowActivity<TKey> completedActivity;
 		public IWorkflow<TKey> workflowInstance;
-		public CompletedActivityScope()
-		{
-		}
 	}
 }

@@ -180,7 +180,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 			// by each estimate's returned BaseDate, so each estimate builds on the previous one.
 			DateTime baseDate = workflow.StartDate!.Value;
 			int sequence = 0;
-			bool IsFirst = true;
+			bool isFirst = true;
 
 			foreach (var info in activityInfos)
 			{
@@ -203,7 +203,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 
 				// In SequentialOnCompletion mode only the first activity gets an estimate. Later
 				// ones keep a null date, and baseDate stops changing.
-				if (EstimationMode == WorkflowEstimationMode.SequentialOnCompletion && !IsFirst)
+				if (EstimationMode == WorkflowEstimationMode.SequentialOnCompletion && !isFirst)
 				{
 					instance.EstimatedDate = null;
 				}
@@ -214,7 +214,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 					baseDate = result.BaseDate;
 				}
 
-				IsFirst = false;
+				isFirst = false;
 
 				db.WorkflowActivity.Add(instance);
 
@@ -251,7 +251,7 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 			// Each template blocking link is matched twice against the map, once on its source and
 			// once on BlocksWorkflowTemplateActivityID. A link whose target is not among the
 			// created instances drops out of the inner join.
-			var lst = blockingLinks
+			var blockingPairs = blockingLinks
 				.Join(
 					instanceDictionary,
 					b => b.WorkflowTemplateActivityID,
@@ -274,17 +274,17 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 				)
 				.ToList();
 
-			foreach (var a in lst)
+			foreach (var a in blockingPairs)
 			{
-				var obj = db.WorkflowActivityBlockingLink.New();
-				obj.WorkflowActivityID = a.parent.IDWorkflowActivity;
-				obj.BlocksWorkflowActivityID = a.child.IDWorkflowActivity;
-				db.WorkflowActivityBlockingLink.Add(obj);
+				var link = db.WorkflowActivityBlockingLink.New();
+				link.WorkflowActivityID = a.parent.IDWorkflowActivity;
+				link.BlocksWorkflowActivityID = a.child.IDWorkflowActivity;
+				db.WorkflowActivityBlockingLink.Add(link);
 			}
 
 			// The same two-step match is used for completion links, with
 			// CompletesWorkflowTemplateActivityID as the target.
-			var CompletionLinkList = completionLinks
+			var completionPairs = completionLinks
 				.Join(
 					instanceDictionary,
 					b => b.WorkflowTemplateActivityID,
@@ -307,12 +307,12 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
 				)
 				.ToList();
 
-			foreach (var a in CompletionLinkList)
+			foreach (var a in completionPairs)
 			{
-				var obj = db.WorkflowActivityCompletionLink.New();
-				obj.WorkflowActivityID = a.parent.IDWorkflowActivity;
-				obj.CompletesWorkflowActivityID = a.child.IDWorkflowActivity;
-				db.WorkflowActivityCompletionLink.Add(obj);
+				var link = db.WorkflowActivityCompletionLink.New();
+				link.WorkflowActivityID = a.parent.IDWorkflowActivity;
+				link.CompletesWorkflowActivityID = a.child.IDWorkflowActivity;
+				db.WorkflowActivityCompletionLink.Add(link);
 			}
 
 			// One save stores the parent IDs, the first StartedDate and all new link rows.

@@ -84,8 +84,7 @@ namespace Talrenia.Workflow
         {
             // DateTime.Now is local time, while the summary says stored dates are UTC. Callers
             // that need a UTC start should use the overload that takes AddStartDate.
-            var result = await StartWorkflow(IDWorkflowTemplate, tableName, idRecord, DateTime.Now, PrependPluginScenarioIDList);
-            return result;
+            return await StartWorkflow(IDWorkflowTemplate, tableName, idRecord, DateTime.Now, PrependPluginScenarioIDList);
         }
 
         public virtual async Task<int?> CreateWorkflow(String tableName, TKey idRecord, String WorkflowTemplateTitle, String AddUser, List<int> PrependPluginScenarioIDList = null)
@@ -96,9 +95,7 @@ namespace Talrenia.Workflow
             var workflowTemplate = await db.WorkflowTemplate.Where(a => a.Code == WorkflowTemplateTitle).FirstOrDefaultAsync();
             if (workflowTemplate != null)
             {
-                var addStartDate = DateTime.Now;
-                var result = await StartWorkflow(workflowTemplate.IDWorkflowTemplate, tableName, idRecord, addStartDate, PrependPluginScenarioIDList);
-                return result;
+                return await StartWorkflow(workflowTemplate.IDWorkflowTemplate, tableName, idRecord, DateTime.Now, PrependPluginScenarioIDList);
             }
             return null;
         }
@@ -107,11 +104,10 @@ namespace Talrenia.Workflow
 
         public virtual async Task ReplaceWorkFlow(string TableName, TKey RecordID, int IDWorkflowTemplate, string AddUser, List<int> PrependPluginScenarioIDList = null)
         {
-            AtPK<TKey> atPK = new AtPK<TKey>(TableName, RecordID);
             // The old workflow is deleted before the new one is created. If creation throws, the
             // record is left with no workflow.
-            await DeleteWorkflow(atPK.TableName, atPK.IDRecord);
-            await CreateWorkflow(atPK.TableName, atPK.IDRecord, IDWorkflowTemplate, AddUser, PrependPluginScenarioIDList);
+            await DeleteWorkflow(TableName, RecordID);
+            await CreateWorkflow(TableName, RecordID, IDWorkflowTemplate, AddUser, PrependPluginScenarioIDList);
         }
         #endregion
 
@@ -137,7 +133,7 @@ namespace Talrenia.Workflow
             var grdWorkflowActivity = new List<WorkflowActivityViewModel<TKey>>();
             if (Workflow == null) return grdWorkflowActivity;
 
-            IQueryable<WorkflowHelper<TKey>.WorkflowData> workflowActivityQuery = from a in db.WorkflowActivity
+            IQueryable<WorkflowData> workflowActivityQuery = from a in db.WorkflowActivity
                                                                                   where a.WorkflowID == WorkflowID
                                                                                   join a2 in db.WorkflowActivityTemplate on a.WorkflowActivityTemplateID equals a2.IDWorkflowActivityTemplate into a2_join
                                                                                   from a2 in a2_join.DefaultIfEmpty()
@@ -257,7 +253,7 @@ namespace Talrenia.Workflow
                             activity.HoursFrom = activityTemplate.HoursFrom;
                         }
 
-                        activity.EstimatedDate = WorkflowHelper<TKey>.TruncateToSecond(activity.EstimatedDate);
+                        activity.EstimatedDate = TruncateToSecond(activity.EstimatedDate);
                     }
                 }
             }
@@ -271,35 +267,35 @@ namespace Talrenia.Workflow
             RuleBasedWorkflowTransitionEngine<TKey>.ResetParentToNotCompleted(grdWorkflowActivity);
 
             #region Status Workflow
-            var tobeSkippd = new List<WorkflowActivityViewModel<TKey>>();
+            var toBeSkipped = new List<WorkflowActivityViewModel<TKey>>();
             foreach (var activity in grdWorkflowActivity.Where(a => a.Status != "Skipped").OrderBy(a => a.WorkflowActivityStageTitleTitle).ThenBy(a => a.WorkflowActivityTemplateSequence))
             {
-                foreach (var children in activity.ChildrenActivities.Where(a => a.Status != "Skipped"))
+                foreach (var child in activity.ChildrenActivities.Where(a => a.Status != "Skipped"))
                 {
                     // Under a completed activity, each unfinished child is marked to be skipped. A
                     // child that is complete but not started has its own unstarted children marked
                     // instead.
-                    if (activity.IsCompleted && children.IsCompleted == false)
+                    if (activity.IsCompleted && child.IsCompleted == false)
                     {
-                        tobeSkippd.Add(children);
+                        toBeSkipped.Add(child);
                     }
-                    else if (activity.IsCompleted && children.IsStarted == false)
+                    else if (activity.IsCompleted && child.IsStarted == false)
                     {
-                        tobeSkippd.AddRange(children.ChildrenActivities.Where(a => a.IsStarted == false));
+                        toBeSkipped.AddRange(child.ChildrenActivities.Where(a => a.IsStarted == false));
                     }
                 }
             }
 
-            var tobeSkippedParents = tobeSkippd.Select(a => a.ParentWorkflowActivityID).Distinct().ToList();
-            foreach (var activityID in tobeSkippedParents)
+            var toBeSkippedParents = toBeSkipped.Select(a => a.ParentWorkflowActivityID).Distinct().ToList();
+            foreach (var activityID in toBeSkippedParents)
             {
                 // Any activity whose children are all marked is marked as well. This runs once per
                 // distinct parent, so skips propagate upward about that many levels. Activities
                 // can be added more than once.
-                tobeSkippd.AddRange(grdWorkflowActivity.Where(a => a.ChildrenActivities.Count > 0 && a.ChildrenActivities.Where(b => tobeSkippd.Contains(b)).Count() == a.ChildrenActivities.Count));
+                toBeSkipped.AddRange(grdWorkflowActivity.Where(a => a.ChildrenActivities.Count > 0 && a.ChildrenActivities.Where(b => toBeSkipped.Contains(b)).Count() == a.ChildrenActivities.Count));
             }
 
-            foreach (var activity in tobeSkippd)
+            foreach (var activity in toBeSkipped)
             {
                 // Only the binding value is set here; nothing is saved. The skip takes effect when
                 // the grid is posted back through SaveActivities.
