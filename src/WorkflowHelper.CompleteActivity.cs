@@ -46,7 +46,6 @@ namespace Talrenia.Workflow
             // Workflows for which AllowsActivityUpdates returns false are left untouched.
             if (!AllowsActivityUpdates(workflow.Workflow)) return;
             var templateActivities = await db.WorkflowTemplateActivity.Where(a => a.WorkflowTemplateID == workflow.Workflow.WorkflowTemplateID).ToListAsync();
-            var activityTemplates = templateActivities;
             // The in-memory helper gets this helper's ActivityRule and ParentCompletionRule, so
             // the completion it propagates follows the same rules.
             var workflowHelperInMemory = new WorkflowHelperInMemory<TKey>();
@@ -94,11 +93,11 @@ namespace Talrenia.Workflow
             await db.SaveChangesAsync();
             
             //The actions of complete are executed
-            await BeforeRunActivityActions(saveResult, activityTemplates, workflow.WorkflowTemplate, workflow.Workflow);
+            await BeforeRunActivityActions(saveResult, templateActivities, workflow.WorkflowTemplate, workflow.Workflow);
             // The actions run in a fixed order of before, main and after, and each receives the
             // same saveResult and template activities.
-            await RunActivityActions(saveResult, activityTemplates, workflow.WorkflowTemplate, workflow.Workflow);
-            await AfterRunActivityActions(saveResult, activityTemplates, workflow.WorkflowTemplate, workflow.Workflow);
+            await RunActivityActions(saveResult, templateActivities, workflow.WorkflowTemplate, workflow.Workflow);
+            await AfterRunActivityActions(saveResult, templateActivities, workflow.WorkflowTemplate, workflow.Workflow);
             
             //External Systems are Notified
             await NotifyExternalSystemsAsync(saveResult);

@@ -44,13 +44,13 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey> where TKey : s
         .Join(
             this.db.Workflow,
             combined => combined.act.WorkflowID,
-            si => si.IDWorkflow,
-            (combined, si) => new { combined.act, combined.actTemplate, si })
-        .Where(combinedSi =>
-            combinedSi.si.RecordID.Equals(RecordID) &&
-            combinedSi.si.TableName == TableName &&
-            ActivityTemplateIDs.Contains(combinedSi.actTemplate.IDWorkflowActivityTemplate))
-        .Select(combinedSi => combinedSi.act)
+            workflow => workflow.IDWorkflow,
+            (combined, workflow) => new { combined.act, combined.actTemplate, workflow })
+        .Where(row =>
+            row.workflow.RecordID.Equals(RecordID) &&
+            row.workflow.TableName == TableName &&
+            ActivityTemplateIDs.Contains(row.actTemplate.IDWorkflowActivityTemplate))
+        .Select(row => row.act)
         .ToListAsync();
 
     }

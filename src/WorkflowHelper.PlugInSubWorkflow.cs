@@ -73,15 +73,15 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
             return;
         }
 
-        var res = helper.InsertScenario<WorkflowActivityViewModel<TKey>>(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), StatusNote: null);
-        res.NewActivities.ToList().ForEach(a => {
+        var insertResult = helper.InsertScenario<WorkflowActivityViewModel<TKey>>(pluginWorkflowTemplate, scenarioActivities, workflowActivity, helper.GetDataTree(), StatusNote: null);
+        insertResult.NewActivities.ToList().ForEach(a => {
             // Tagging each new step with the template ID is what later lets the duplicate check
             // and the reload below find these steps.
             a.Value.PluginWorkflowTemplateID = pluginWorkflowTemplate.IDWorkflowTemplate;
             // Every inserted activity starts as UNSTARTED, whatever the template data held.
             a.Value.ActivityStatus = "UNSTARTED";
         });
-        workflowActivities.AddRange(res.NewActivities.Select(a => a.Value));
+        workflowActivities.AddRange(insertResult.NewActivities.Select(a => a.Value));
 
         await SaveActivities(workflow, workflowActivities);
 
@@ -89,8 +89,8 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey>
         // including any earlier completed runs of this template.
         var plugActivities = await db.WorkflowActivity.Where(a =>
             a.WorkflowID == workflow.IDWorkflow &&
-            a.PluginWorkflowTemplateID == (int)pluginWorkflowTemplate.IDWorkflowTemplate
-        ).Cast<IWorkflowActivity<TKey>>().ToListAsync();
+            a.PluginWorkflowTemplateID == pluginWorkflowTemplate.IDWorkflowTemplate
+        ).ToListAsync();
 
         await OnPluginInsertedAsync(workflow, pluginWorkflowTemplate, workflowActivity, plugActivities);
 

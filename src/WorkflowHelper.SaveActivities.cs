@@ -46,16 +46,16 @@ namespace Talrenia.Workflow
 
             TruncateActivityDates(grdWorkflowActivity);
 
-            var wfimh = new WorkflowHelperInMemory<TKey>();
-            wfimh.ActivityRule = ActivityRule;
-            wfimh.ParentCompletionRule = ParentCompletionRule;
+            var inMemoryHelper = new WorkflowHelperInMemory<TKey>();
+            inMemoryHelper.ActivityRule = ActivityRule;
+            inMemoryHelper.ParentCompletionRule = ParentCompletionRule;
 
             // The in-memory helper works on the grid rows themselves, so the IDs written back
             // after the first save are the ones GetCurrentActivity sees.
-            wfimh.SetDataTree(grdWorkflowActivity.ToArray());
-            wfimh.UpdateTotalSequence();
+            inMemoryHelper.SetDataTree(grdWorkflowActivity.ToArray());
+            inMemoryHelper.UpdateTotalSequence();
 
-            var IDWorkflowActivityList = await db.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow).ToListAsync();
+            var storedActivities = await db.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow).ToListAsync();
 
 
             // Keyed by the ID the grid row held on entry, including the placeholder ID of a new
@@ -67,7 +67,7 @@ namespace Talrenia.Workflow
             var completedActivities = new List<IWorkflowActivity<TKey>>();
             foreach (WorkflowActivityViewModel<TKey> actvm in grdWorkflowActivity)
             {
-                var a = IDWorkflowActivityList.Where(a => a.IDWorkflowActivity == actvm.IDWorkflowActivity).FirstOrDefault();
+                var a = storedActivities.Where(a => a.IDWorkflowActivity == actvm.IDWorkflowActivity).FirstOrDefault();
                 if (a == null)
                 {
                     a = db.WorkflowActivity.New();
@@ -124,7 +124,7 @@ namespace Talrenia.Workflow
 
             // This runs after the ID write-back, so a newly added current activity has its real
             // ID.
-            var currentWorkflowActivity = wfimh.GetCurrentActivity(grdWorkflowActivity);
+            var currentWorkflowActivity = inMemoryHelper.GetCurrentActivity(grdWorkflowActivity);
             if (currentWorkflowActivity != null)
             {
                 Workflow.CurrentWorkflowActivityID = currentWorkflowActivity.IDWorkflowActivity;
@@ -190,7 +190,7 @@ namespace Talrenia.Workflow
 
                 //get completion links to add
                 var completesadd = actvm.Completes.Where(a => !existingcompletes.Select(b => b.CompletesWorkflowActivityID).Contains(a))
-                    .Select(b => { return parentLinks[b].IDWorkflowActivity; }).ToList();
+                    .Select(b => parentLinks[b].IDWorkflowActivity).ToList();
 
                 //remove old completion links
                 db.WorkflowActivityCompletionLink.RemoveRange(completesrem);
@@ -208,13 +208,13 @@ namespace Talrenia.Workflow
             await db.SaveChangesAsync();
 
             // Stored activities that the grid no longer contains.
-            var particrem = IDWorkflowActivityList.Where(a => !IDWorkflowActivitySelection.Contains(a.IDWorkflowActivity)).ToList();
+            var removedActivities = storedActivities.Where(a => !IDWorkflowActivitySelection.Contains(a.IDWorkflowActivity)).ToList();
 
             //delete unselected WorkflowActivityReferences
-            await ActivityReferences.ClearAsync(particrem);
+            await ActivityReferences.ClearAsync(removedActivities);
 
             //delete unselected WorkflowActivities
-            foreach (var a in particrem) db.WorkflowActivity.Remove(a);
+            foreach (var a in removedActivities) db.WorkflowActivity.Remove(a);
 
             // Activity references are cleared first, and the activities are removed only after
             // that.

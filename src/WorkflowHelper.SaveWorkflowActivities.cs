@@ -31,18 +31,17 @@ namespace Talrenia.Workflow
                 return new SaveActivitiesResult<TKey>() { StartedActivities = new List<IWorkflowActivity<TKey>>(), CompletedActivities = new List<IWorkflowActivity<TKey>>(), CurrentWorkflowActivity = null };
             
             // workaround for date time offset issue in (at least) our sqlite in memory testing, useful for mysql and EF
-            WorkflowHelper<TKey>.TruncateActivityDates(grdWorkflowActivity);
-            WorkflowHelperInMemory<TKey> h = new WorkflowHelperInMemory<TKey>();
-            h.ActivityRule = this.ActivityRule;
-            h.ParentCompletionRule = this.ParentCompletionRule;
+            TruncateActivityDates(grdWorkflowActivity);
+            WorkflowHelperInMemory<TKey> inMemoryHelper = new WorkflowHelperInMemory<TKey>();
+            inMemoryHelper.ActivityRule = ActivityRule;
+            inMemoryHelper.ParentCompletionRule = ParentCompletionRule;
             // The helper works on the same view model objects, so GetCurrentActivity later sees
             // the IDs written back after the first save.
-            h.SetDataTree(grdWorkflowActivity.ToArray());
-            h.UpdateTotalSequence();
+            inMemoryHelper.SetDataTree(grdWorkflowActivity.ToArray());
+            inMemoryHelper.UpdateTotalSequence();
             // Loaded once: used to match submitted rows here and to find rows to delete at the
             // end.
-            var eTable = (await db.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow).ToListAsync());
-            var eList = eTable;
+            var storedActivities = await db.WorkflowActivity.Where(a => a.WorkflowID == Workflow.IDWorkflow).ToListAsync();
 
             // Keyed by the ID as submitted, before new rows are reset to 0, so temporary negative
             // IDs can later be resolved to the saved entities. A duplicate submitted ID makes Add
@@ -58,7 +57,7 @@ namespace Talrenia.Workflow
             {
                 // A submitted ID with no stored match, such as a negative temporary one, is
                 // treated as a new activity.
-                IWorkflowActivity<TKey> act = eList.Where(a => a.IDWorkflowActivity == actvm.IDWorkflowActivity).FirstOrDefault();
+                IWorkflowActivity<TKey> act = storedActivities.Where(a => a.IDWorkflowActivity == actvm.IDWorkflowActivity).FirstOrDefault();
 
                 if (act == null)
                 {
@@ -105,14 +104,14 @@ namespace Talrenia.Workflow
             // This save assigns IDs to new activities, which the link and parent steps below need.
             await db.SaveChangesAsync();
 
-            // Before next operation (I think?) we need all the ID's for WorkflowActivity rows, so insert new ones first then the rest of the process works
+            // The new rows' view models take their generated IDs, which the steps below need.
             foreach (var newRecord in actListMap.Where(a => a.Key.IDWorkflowActivity == 0))
             {
                 newRecord.Key.IDWorkflowActivity = newRecord.Value.IDWorkflowActivity;
             }
 
             // Runs after the IDs are copied back, so the current activity's ID is a real one.
-            IWorkflowActivity<TKey> currentActivity = h.GetCurrentActivity(grdWorkflowActivity);
+            IWorkflowActivity<TKey> currentActivity = inMemoryHelper.GetCurrentActivity(grdWorkflowActivity);
             if (currentActivity != null)
             {
                 Workflow.CurrentWorkflowActivityID = currentActivity.IDWorkflowActivity;
@@ -129,21 +128,19 @@ namespace Talrenia.Workflow
             // Example: a new parent submitted as -1 and its child with parent -1. After saving,
             // the parent has ID 57, so the child's entity gets parent 57. A negative parent with
             // no submitted row throws KeyNotFoundException.
-            var tmpDataTrees = actListMap.Keys.Where(a => a.ParentWorkflowActivityID != null && a.ParentWorkflowActivityID < 0);
-            foreach (var tmpDataTree in tmpDataTrees)
+            var newChildren = actListMap.Keys.Where(a => a.ParentWorkflowActivityID != null && a.ParentWorkflowActivityID < 0);
+            foreach (var child in newChildren)
             {
-                actListMap[tmpDataTree].ParentWorkflowActivityID = parentLinks[(int)tmpDataTree.ParentWorkflowActivityID].IDWorkflowActivity;
+                actListMap[child].ParentWorkflowActivityID = parentLinks[(int)child.ParentWorkflowActivityID].IDWorkflowActivity;
             }
 
             // IDs of every activity kept. Used to load links and to decide which stored activities
             // to delete.
             List<int> IDWorkflowActivityList = actListMap.Select(n => n.Value.IDWorkflowActivity).ToList();
-            var existCompletes = await this.db.WorkflowActivityCompletionLink.Where(a => IDWorkflowActivityList.Contains(a.WorkflowActivityID)).ToListAsync();
-            List<IWorkflowActivityCompletionLink<TKey>> existingCompletes = existCompletes;
+            var existingCompletes = await db.WorkflowActivityCompletionLink.Where(a => IDWorkflowActivityList.Contains(a.WorkflowActivityID)).ToListAsync();
 
 
-            var existBlockings = await this.db.WorkflowActivityBlockingLink.Where(a => IDWorkflowActivityList.Contains(a.WorkflowActivityID)).ToListAsync();
-            List<IWorkflowActivityBlockingLink<TKey>> existingBlocks = existBlockings;
+            var existingBlocks = await db.WorkflowActivityBlockingLink.Where(a => IDWorkflowActivityList.Contains(a.WorkflowActivityID)).ToListAsync();
 
             foreach (var r in actListMap.Keys)
             {
@@ -152,41 +149,41 @@ namespace Talrenia.Workflow
                 // Example: stored links to {3, 5} and Blocks {5, 8} remove the link to 3 and add
                 // one to 8. Link 5 is left untouched.
                 List<IWorkflowActivityBlockingLink<TKey>> delBlocks = existingblocks.Where(a => !r.Blocks.Contains(a.BlocksWorkflowActivityID)).ToList();
-                List<int> addBlocks = r.Blocks.Where(a => !existingblocks.Select(b => b.BlocksWorkflowActivityID).Contains(a)).Select(a => a).ToList();
+                List<int> addBlocks = r.Blocks.Where(a => !existingblocks.Select(b => b.BlocksWorkflowActivityID).Contains(a)).ToList();
                 
 
                 this.db.WorkflowActivityBlockingLink.RemoveRange(delBlocks);
 
-                foreach(var newlinks in addBlocks)
+                foreach(var linkedActivityID in addBlocks)
                 {
-                    var tmp = this.db.WorkflowActivityBlockingLink.New();
-                    tmp.BlocksWorkflowActivityID = newlinks;
-                    tmp.WorkflowActivityID = actEnt.IDWorkflowActivity;
-                    this.db.WorkflowActivityBlockingLink.Add(tmp);
+                    var link = this.db.WorkflowActivityBlockingLink.New();
+                    link.BlocksWorkflowActivityID = linkedActivityID;
+                    link.WorkflowActivityID = actEnt.IDWorkflowActivity;
+                    this.db.WorkflowActivityBlockingLink.Add(link);
                 }
 
 
                 List<IWorkflowActivityCompletionLink<TKey>> existingcompletes = existingCompletes.Where(a => a.WorkflowActivityID == actEnt.IDWorkflowActivity).ToList();
                 // Same comparison as for blocking links, applied to Completes.
                 List<IWorkflowActivityCompletionLink<TKey>> delCompletes = existingcompletes.Where(a => !r.Completes.Contains(a.CompletesWorkflowActivityID)).ToList();
-                List<int> addCompletes = r.Completes.Where(a => !existingcompletes.Select(b => b.CompletesWorkflowActivityID).Contains(a)).Select(a => a).ToList();
+                List<int> addCompletes = r.Completes.Where(a => !existingcompletes.Select(b => b.CompletesWorkflowActivityID).Contains(a)).ToList();
                
         
                 this.db.WorkflowActivityCompletionLink.RemoveRange(delCompletes);
 
-                foreach (var newlinks in addCompletes)
+                foreach (var linkedActivityID in addCompletes)
                 {
-                    var tmp = this.db.WorkflowActivityCompletionLink.New();
-                    tmp.CompletesWorkflowActivityID = newlinks;
-                    tmp.WorkflowActivityID = actEnt.IDWorkflowActivity;
-                    this.db.WorkflowActivityCompletionLink.Add(tmp);
+                    var link = this.db.WorkflowActivityCompletionLink.New();
+                    link.CompletesWorkflowActivityID = linkedActivityID;
+                    link.WorkflowActivityID = actEnt.IDWorkflowActivity;
+                    this.db.WorkflowActivityCompletionLink.Add(link);
                 }
             }
 
             // Saves the parent ID fixes and the link changes together.
             await db.SaveChangesAsync();
 
-            var dels = eList.Where(a => !IDWorkflowActivityList.Contains(a.IDWorkflowActivity)).ToList();
+            var dels = storedActivities.Where(a => !IDWorkflowActivityList.Contains(a.IDWorkflowActivity)).ToList();
             // References are cleared and awaited before the rows are removed.
             await ActivityReferences.ClearAsync(dels);
             foreach (var del in dels)
