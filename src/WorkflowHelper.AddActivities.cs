@@ -81,14 +81,15 @@ namespace Talrenia.Workflow
 
                 // Maps each template activity object from the list above to its new activity; the
                 // lookups further down use those same objects as keys.
-                var activities = new System.Collections.Generic.Dictionary<IWorkflowTemplateActivity, IWorkflowActivity<TKey>>();
+                var activities = new Dictionary<IWorkflowTemplateActivity, IWorkflowActivity<TKey>>();
 
                 if (!workflowInstance.StartDate.HasValue)
                     workflowInstance.StartDate = DateTime.Now;
                 DateTime baseDate = workflowInstance.StartDate.Value;
-                // totalSequence numbers the activities from 0 in loop order. first is 0 only while
-                // the first activity is being built.
-                int totalSequence = 0, first = 0;
+                // totalSequence numbers the activities from 0 in loop order. isFirst holds only
+                // while the first activity is being built.
+                int totalSequence = 0;
+                bool isFirst = true;
                 foreach (var workflowTemplateActivity in workflowTemplateActivities)
                 {
                     var newWorkflowActivity = db.WorkflowActivity.New();
@@ -107,7 +108,7 @@ namespace Talrenia.Workflow
                     // In SequentialOnCompletion mode only the first activity gets an estimate and
                     // the rest stay null. In other modes each estimate starts from the BaseDate
                     // returned for the previous activity, so the dates chain forward.
-                    if (EstimationMode == WorkflowEstimationMode.SequentialOnCompletion && first != 0)
+                    if (EstimationMode == WorkflowEstimationMode.SequentialOnCompletion && !isFirst)
                         newWorkflowActivity.EstimatedDate = null;
                     else
                     {
@@ -115,7 +116,7 @@ namespace Talrenia.Workflow
                         newWorkflowActivity.EstimatedDate = calc.EstimatedDate;
                         baseDate = calc.BaseDate;
                     }
-                    first = 1;
+                    isFirst = false;
                     db.WorkflowActivity.Add(newWorkflowActivity);
 
                     // Dictionary.Add throws if the same template activity object appears twice in

@@ -23,12 +23,12 @@ namespace Talrenia.Workflow
         /// </summary>
         public async Task UpdateFinalizedDate(IWorkflowActivity<TKey> WorkflowActivity)
         {
-            var wfActivity = await db.Workflow.FirstOrDefaultAsync(w =>
+            var workflow = await db.Workflow.FirstOrDefaultAsync(w =>
                 w.IDWorkflow == WorkflowActivity.WorkflowID
             );
 
             // A missing workflow, or one that disallows updates, leaves every activity untouched.
-            if (wfActivity != null && AllowsActivityUpdates(wfActivity))
+            if (workflow != null && AllowsActivityUpdates(workflow))
             {
                 var wfActivities = await db
                     .WorkflowActivity.Where(a => a.WorkflowID == WorkflowActivity.WorkflowID)
@@ -87,10 +87,10 @@ namespace Talrenia.Workflow
         /// <summary>Reverses workflow date tracking based on activity template ID. Clears CompletedDate, SkippedDate, StartedDate in order</summary>
         public async Task ResetFinalizedDate(int IDWorkflow, int IDWorkflowActivityTemplate)
         {
-            var wfActivity = await db.Workflow.FirstOrDefaultAsync(a =>
+            var workflow = await db.Workflow.FirstOrDefaultAsync(a =>
                 a.IDWorkflow == IDWorkflow
             );
-            if (AllowsActivityUpdates(wfActivity))
+            if (AllowsActivityUpdates(workflow))
             {
                 var wfActivities = await db
                     .WorkflowActivity.Join(

@@ -35,30 +35,30 @@ namespace Talrenia.Workflow
 			await db.SaveChangesAsync();
 
             IWorkflow<TKey> workflow = await this.db.Workflow.Where(a => a.IDWorkflow == newWorkFlowId).FirstAsync();
-            List<WorkflowActivityViewModel<TKey>> activities1 = await this.LoadWorkflowActivities(workflow.IDWorkflow, true);
-            WorkflowHelperInMemory<TKey> in_memory = new WorkflowHelperInMemory<TKey>();
+            List<WorkflowActivityViewModel<TKey>> newActivities = await this.LoadWorkflowActivities(workflow.IDWorkflow, true);
+            WorkflowHelperInMemory<TKey> inMemoryHelper = new WorkflowHelperInMemory<TKey>();
             // The tree must be set before ActivitySetComplete is called in the loop.
-            in_memory.SetDataTree(activities1.ToArray());
-            List<WorkflowActivityViewModel<TKey>> activities2 = await this.LoadWorkflowActivities(oldWorkflow.IDWorkflow, true);
-            foreach (var activity in activities1)
+            inMemoryHelper.SetDataTree(newActivities.ToArray());
+            List<WorkflowActivityViewModel<TKey>> oldActivities = await this.LoadWorkflowActivities(oldWorkflow.IDWorkflow, true);
+            foreach (var activity in newActivities)
             {
                 // If several old activities share a template step, the first wins; without a match
                 // the new activity keeps its defaults.
-                var oldActivit = activities2.Where(a => a.WorkflowActivityTemplateID == activity.WorkflowActivityTemplateID).FirstOrDefault();
-                if (oldActivit is not null)
+                var oldActivity = oldActivities.Where(a => a.WorkflowActivityTemplateID == activity.WorkflowActivityTemplateID).FirstOrDefault();
+                if (oldActivity is not null)
                 {
-                    activity.StatusNote = oldActivit.StatusNote;
-                    activity.InternalStatusNote = oldActivit.InternalStatusNote;
-                    activity.EstimatedDate = oldActivit.EstimatedDate;
-                    activity.StartedDate = oldActivit.StartedDate;
-                    activity.CompletedDate = oldActivit.CompletedDate;
-                    activity.CompletedBy = oldActivit.CompletedBy;
-                    activity.ContactID = oldActivit.ContactID;
-                    activity.SkippedDate = oldActivit.SkippedDate;
-                    in_memory.ActivitySetComplete(activities1.ToArray(), activity);
+                    activity.StatusNote = oldActivity.StatusNote;
+                    activity.InternalStatusNote = oldActivity.InternalStatusNote;
+                    activity.EstimatedDate = oldActivity.EstimatedDate;
+                    activity.StartedDate = oldActivity.StartedDate;
+                    activity.CompletedDate = oldActivity.CompletedDate;
+                    activity.CompletedBy = oldActivity.CompletedBy;
+                    activity.ContactID = oldActivity.ContactID;
+                    activity.SkippedDate = oldActivity.SkippedDate;
+                    inMemoryHelper.ActivitySetComplete(newActivities.ToArray(), activity);
                 }
             }
-            await SaveActivities(workflow, activities1);
+            await SaveActivities(workflow, newActivities);
             // Guards against deleting the workflow that was just created.
             if (oldWorkflow.IDWorkflow != newWorkFlowId)
             {

@@ -18,24 +18,21 @@ namespace Talrenia.Workflow
             // Workflows that no longer allow activity updates are left unchanged.
             if (AllowsActivityUpdates(Workflow))
             {
-                GenericDbSet<IWorkflowActivity<TKey>> ActivitiesDB = db.WorkflowActivity;
-                GenericDbSet<IWorkflowActivityTemplate> ActivityTemplatesDB = db.WorkflowActivityTemplate;
-
                 // ToList materializes the joined rows before the loop, so CompleteActivity's own
                 // database work does not run while this query is still being read.
-                var dataS = ActivitiesDB
-                    .Join(ActivityTemplatesDB,
+                var rows = db.WorkflowActivity
+                    .Join(db.WorkflowActivityTemplate,
                         a => a.WorkflowActivityTemplateID,
                         at => at.IDWorkflowActivityTemplate,
-                        (a, at) => new { a = a, at = at })
+                        (a, at) => new { a, at })
                     .Where(w => w.a.WorkflowID == Workflow.IDWorkflow)
                     .OrderBy(w => w.a.TotalSequence)
-                    .Select(w => new { w.a, w.at }).ToList();
+                    .ToList();
 
                 // Runs in TotalSequence order so each completion sees the earlier activities
                 // already completed. Every call uses one DateTime.Now read per iteration, so
                 // timestamps rise slightly across activities.
-                foreach (var d in dataS)
+                foreach (var d in rows)
                     await CompleteActivity(d.a.WorkflowID, d.at.IDWorkflowActivityTemplate, null, DateTime.Now);
             }
         }

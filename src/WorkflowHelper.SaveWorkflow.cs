@@ -86,22 +86,18 @@ namespace Talrenia.Workflow
                         if (val.HasValue)
                         {
 
-                            var minDateValue = val.Value;
-
-                            if (minDateValue.Kind == DateTimeKind.Utc)
+                            if (val.Value.Kind == DateTimeKind.Utc)
                             {
-                                prop.SetValue(activity, minDateValue.ToLocalTime());
+                                prop.SetValue(activity, val.Value.ToLocalTime());
                             }
                         }
                     }
                 }
             }
 
-            WorkFlowViewModel<TKey> newWorkflow = model;
-
             if (activitiesInput != null)
             {
-                var workflow = await this.db.Workflow.FindAsync(newWorkflow.IDWorkflow);
+                var workflow = await this.db.Workflow.FindAsync(model.IDWorkflow);
 
                 if (workflow == null)
                 {
@@ -120,15 +116,13 @@ namespace Talrenia.Workflow
                         throw new Exception("Workflow Template not found");
                     }
 
-                    var wt = this.db.WorkflowTemplateActivity;
-
                     var workflowTemplateActivities =
-                        await wt.Where(a => a.WorkflowTemplateID == workflow.WorkflowTemplateID).ToListAsync();
+                        await db.WorkflowTemplateActivity.Where(a => a.WorkflowTemplateID == workflow.WorkflowTemplateID).ToListAsync();
 
                     // Copies the edited header fields onto the tracked entity but skips the audit
                     // fields, so the caller cannot overwrite who created or last changed the
                     // workflow.
-                    Reflection.ReflectionCopy(newWorkflow, workflow, nameof(IWorkflow<TKey>.AddDate), nameof(IWorkflow<TKey>.AddUser), nameof(IWorkflow<TKey>.ChangeUser), nameof(IWorkflow<TKey>.ChangeDate));
+                    Reflection.ReflectionCopy(model, workflow, nameof(IWorkflow<TKey>.AddDate), nameof(IWorkflow<TKey>.AddUser), nameof(IWorkflow<TKey>.ChangeUser), nameof(IWorkflow<TKey>.ChangeDate));
 
                     var extraInfo = await this.SaveActivities(workflow, activitiesInput);
 
