@@ -58,7 +58,7 @@ namespace Talrenia.Workflow
                 //We need to store the activities in a dictonary in order to remember
                 //which was the original activity ID and which is the new activity ID object
                 //so that we can assign the new activity IDs later in the process
-                Dictionary<int, IWorkflowTemplateActivity> activityTemplates = new Dictionary<int, IWorkflowTemplateActivity>();      
+                Dictionary<int, IWorkflowTemplateActivity> newActivities = new Dictionary<int, IWorkflowTemplateActivity>();      
                 foreach (var existingActivity in existingActivities)
                 {
                     var newActivity = db.WorkflowTemplateActivity.New();
@@ -69,20 +69,20 @@ namespace Talrenia.Workflow
                     db.WorkflowTemplateActivity.Add(newActivity);
                     // Keyed by old activity ID so links, actions and parents can find the new
                     // object for each old one.
-                    activityTemplates.Add(existingActivity.IDWorkflowTemplateActivity, newActivity);
+                    newActivities.Add(existingActivity.IDWorkflowTemplateActivity, newActivity);
                 }
 
                 //Now we can decode any parents
-                foreach (var activityTemplate in activityTemplates.Values)
+                foreach (var newActivity in newActivities.Values)
                 {
-                    if (activityTemplate.ParentWorkflowActivityTemplateID != null)
+                    if (newActivity.ParentWorkflowActivityTemplateID != null)
                     {
                         // Every parent must be one of this template's activities; a parent in
                         // another template throws KeyNotFoundException before anything is saved.
-                        activityTemplate.ParentActivityLink = activityTemplates[activityTemplate.ParentWorkflowActivityTemplateID!.Value];
+                        newActivity.ParentActivityLink = newActivities[newActivity.ParentWorkflowActivityTemplateID!.Value];
                         // The ID is cleared so the navigation alone sets the parent; a leftover
                         // old ID would compete with the new parent key on save.
-                        activityTemplate.ParentWorkflowActivityTemplateID = null;
+                        newActivity.ParentWorkflowActivityTemplateID = null;
                     }
                 }
 
@@ -97,8 +97,8 @@ namespace Talrenia.Workflow
                     Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingLink, newLink, new string[] { nameof(existingLink.IDWorkflowTemplateWorkflowTemplateActivityBlockingLink), nameof(existingLink.AddDate), nameof(existingLink.AddUser), nameof(existingLink.ChangeUser), nameof(existingLink.ChangeDate) });
                     // Both ends of a link must be activities of the source template; an end
                     // outside it throws here and the whole copy is abandoned unsaved.
-                    newLink.WorkflowTemplateActivity = activityTemplates[existingLink.WorkflowTemplateActivityID];
-                    newLink.BlocksWorkflowTemplateActivityLink = activityTemplates[existingLink.BlocksWorkflowTemplateActivityID];
+                    newLink.WorkflowTemplateActivity = newActivities[existingLink.WorkflowTemplateActivityID];
+                    newLink.BlocksWorkflowTemplateActivityLink = newActivities[existingLink.BlocksWorkflowTemplateActivityID];
                     db.WorkflowTemplateWorkflowTemplateActivityBlockingLink.Add(newLink);
                 }
 
@@ -107,8 +107,8 @@ namespace Talrenia.Workflow
                 {
                     var newLink = db.WorkflowTemplateWorkflowTemplateActivityCompletionLink.New();
                     Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingLink, newLink, new string[] { nameof(existingLink.IDWorkflowTemplateWorkflowTemplateActivityCompletionLink), nameof(existingLink.AddDate), nameof(existingLink.AddUser), nameof(existingLink.ChangeUser), nameof(existingLink.ChangeDate) });
-                    newLink.WorkflowTemplateActivity = activityTemplates[existingLink.WorkflowTemplateActivityID];
-                    newLink.WorkflowTemplateActivity1 = activityTemplates[existingLink.CompletesWorkflowTemplateActivityID];
+                    newLink.WorkflowTemplateActivity = newActivities[existingLink.WorkflowTemplateActivityID];
+                    newLink.WorkflowTemplateActivity1 = newActivities[existingLink.CompletesWorkflowTemplateActivityID];
                     db.WorkflowTemplateWorkflowTemplateActivityCompletionLink.Add(newLink);
                 }
 
@@ -119,7 +119,7 @@ namespace Talrenia.Workflow
                     Talrenia.Common.Helpers.Reflection.ReflectionCopy(existingAction, newAction, new string[] { nameof(existingAction.IDWorkflowTemplateActivityAction), nameof(existingAction.AddDate), nameof(existingAction.AddUser), nameof(existingAction.ChangeUser), nameof(existingAction.ChangeDate) });
                     // Actions follow the same rule as links: their activity must be in the
                     // dictionary.
-                    newAction.WorkflowTemplateActivity = activityTemplates[existingAction.WorkflowTemplateActivityID.Value];
+                    newAction.WorkflowTemplateActivity = newActivities[existingAction.WorkflowTemplateActivityID.Value];
                     db.WorkflowTemplateActivityAction.Add(newAction);
                 }
             }

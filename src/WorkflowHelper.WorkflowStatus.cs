@@ -28,47 +28,47 @@ public partial class WorkflowHelper<TKey> : IWorkflowHelper<TKey> where TKey : s
     {
         // This read only decides whether updates are allowed, and a failed check returns before
         // anything is saved.
-        var iwf = await db.Workflow.Where(a => a.IDWorkflow == IDWorkflow).FirstOrDefaultAsync();
+        var workflow = await db.Workflow.Where(a => a.IDWorkflow == IDWorkflow).FirstOrDefaultAsync();
 
-        if (!AllowsActivityUpdates(iwf))
+        if (!AllowsActivityUpdates(workflow))
             return;
 
         // FirstAsync throws if no row matches.
-        var iw = await db.Workflow.Where(a => a.IDWorkflow == IDWorkflow).FirstAsync();
+        var row = await db.Workflow.Where(a => a.IDWorkflow == IDWorkflow).FirstAsync();
 
         //ACTIVE
         if (Status == "Active")
         {
-            iw.WorkflowStatusSys = Status;
-            iw.CompletedDate = null;
+            row.WorkflowStatusSys = Status;
+            row.CompletedDate = null;
         }
         //CANCELLED
         else if (Status == "Cancelled")
         {
             // A closing status never replaces another one, so Cancelled to Completed leaves the
             // row unchanged.
-            if (iw.WorkflowStatusSys == "Active")
+            if (row.WorkflowStatusSys == "Active")
             {
-                iw.WorkflowStatusSys = Status;
-                iw.CompletedDate = DateTime.Now;
+                row.WorkflowStatusSys = Status;
+                row.CompletedDate = DateTime.Now;
             }
         }
         //COMPLETED
         else if (Status == "Completed")
         {
-            if (iw.WorkflowStatusSys == "Active")
+            if (row.WorkflowStatusSys == "Active")
             {
-                iw.WorkflowStatusSys = Status;
-                iw.CompletedDate = DateTime.Now;
+                row.WorkflowStatusSys = Status;
+                row.CompletedDate = DateTime.Now;
             }
         }
         //EXPIRED
         else if (Status == "Expired")
         {
-            if (iw.WorkflowStatusSys == "Active")
+            if (row.WorkflowStatusSys == "Active")
             {
-                iw.WorkflowStatusSys = Status;
-                iw.CompletedDate = DateTime.Now;
+                row.WorkflowStatusSys = Status;
+                row.CompletedDate = DateTime.Now;
             }
         }
 
