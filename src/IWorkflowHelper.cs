@@ -20,7 +20,7 @@ namespace Talrenia.Workflow
         /// </summary>
         /// <param name="WorkflowActivityTemplateID">The workflow activity template identifier.</param>
         /// <returns>IQueryable&lt;IWorkflowTemplateActivityAction&gt;.</returns>
-        IList<IWorkflowActivityTemplateAction> GetWorkflowActivityTemplateActions(int WorkflowActivityTemplateID);
+        IList<IWorkflowTemplateActivityAction> GetWorkflowActivityTemplateActions(int WorkflowActivityTemplateID);
 
         /// <summary>
         /// Copies the workflow template.

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using Talrenia.Common;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Models;
-using WFModels = Talrenia.Common.Models;
 
 namespace Talrenia.Workflow
 {

@@ -17,7 +17,7 @@ namespace Talrenia.Workflow
         /// <summary>
         /// Gets the actions of one template activity, in their sequence.
         /// </summary>
-        public IList<IWorkflowActivityTemplateAction> GetWorkflowActivityTemplateActions(int WorkflowActivityTemplateID)
+        public IList<IWorkflowTemplateActivityAction> GetWorkflowActivityTemplateActions(int WorkflowActivityTemplateID)
         {
             return db.WorkflowTemplateActivityAction.Where(a => a.WorkflowTemplateActivityID == WorkflowActivityTemplateID).OrderBy(a => a.Sequence).ToList();
         }
